@@ -1,0 +1,490 @@
+using Dalvitec.OPC.Appliance;
+using Dalvitec.OPC.GRPC;
+using Dalvitec.OPC.SystemTray.Resources;
+using Dalvitec.OPC.SystemTray.Windows.Settings;
+using Grpc.Net.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Resources;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Windows;
+using System.Windows.Forms;
+using static Dalvitec.OPC.GRPC.ApplianceControl;
+
+namespace Dalvitec.OPC.SystemTray
+{
+    public class OPCNotificationIcon : IDisposable
+    {
+        // Notification tool constants
+        private const int NOTIFICATION_BALLOON_TIMEOUT_MS       = 4000;
+        private const int NOTIFICATION_DESCRIPTION_MAX_LENGTH   = 64;
+        private const int MENUSTRIP_INSTANCE_INSERT_AT          = 2;
+
+        private readonly ResourceManager          resourceManager;
+        private readonly ApplianceStatusChecker   statusChecker;
+        private readonly NotifyIcon               notificationIcon;
+        private readonly ContextMenuStrip         menuStrip;
+        private readonly ToolStripSeparator       separator1, separator2, separator3, separator4;
+        private readonly ToolStripMenuItem        exitMenuItem;
+        private readonly ToolStripMenuItem        startApplianceMenuItem;
+        private readonly ToolStripMenuItem        shutdownApplianceMenuItem;
+        private readonly ToolStripMenuItem        showApplianceMenuItem;
+        private readonly ToolStripMenuItem        resetApplianceMenuItem;
+        private readonly ToolStripMenuItem        managementLoginMenuItem;
+        private readonly ToolStripMenuItem        settingsMenuItem;
+
+        private IEnumerable<Instance>?         currentInstanceList       = null;
+        private int                            previousInstanceCount     = 0;
+        private bool                           contextMenuUpdateRequired = false;
+
+
+        private ApplianceMachineState?         lastKnownMachineState     = null;
+        private OPCState?                      lastKnownOpcState         = null;
+        private uint?                          lastKnownOpcProblemCount  = null;
+
+        public OPCNotificationIcon()
+        {
+            resourceManager = Resource.ResourceManager;
+
+            //
+            // Initialize class objects
+            //
+
+            notificationIcon        = new NotifyIcon();
+            menuStrip               = new ContextMenuStrip();
+            managementLoginMenuItem = new ToolStripMenuItem();
+            separator1              = new ToolStripSeparator();
+            separator2              = new ToolStripSeparator();
+            showApplianceMenuItem   = new ToolStripMenuItem();
+            startApplianceMenuItem  = new ToolStripMenuItem();
+            resetApplianceMenuItem  = new ToolStripMenuItem();
+            shutdownApplianceMenuItem = new ToolStripMenuItem();
+            separator3              = new ToolStripSeparator();
+            settingsMenuItem        = new ToolStripMenuItem();
+            separator4              = new ToolStripSeparator();
+            exitMenuItem            = new ToolStripMenuItem();
+
+            separator2.Visible = false;
+
+            //
+            // Configure tray notification icon
+            //
+
+            notificationIcon.ContextMenuStrip = menuStrip;
+            notificationIcon.Icon = (Icon)resourceManager.GetObject("Dalvitec")!;
+            notificationIcon.Text = resourceManager.GetString("ApplicationName");
+            notificationIcon.Visible = true;
+
+            notificationIcon.MouseClick += OnNotificationIconClick;
+
+            //
+            // Configure context menu
+            //
+
+            menuStrip.Items.AddRange(new ToolStripItem[] { managementLoginMenuItem, separator1, separator2, 
+                                                           startApplianceMenuItem, resetApplianceMenuItem, shutdownApplianceMenuItem, 
+                                                           separator3, settingsMenuItem, separator4, exitMenuItem });
+            menuStrip.Opening += OnMenuStripOpening;
+
+            managementLoginMenuItem.Text    = (string)resourceManager.GetString("ManagementLoginMenuItem")!;
+            managementLoginMenuItem.Click  += OnManagementLoginClick;
+
+            showApplianceMenuItem.Text      = (string)resourceManager.GetString("ShowApplianceMenuItem")!;
+            showApplianceMenuItem.Click    += OnShowApplianceClick;
+
+            startApplianceMenuItem.Enabled  = false;
+            startApplianceMenuItem.Text     = (string)resourceManager.GetString("StartApplianceMenuItem")!;
+            startApplianceMenuItem.Click   += OnStartApplianceClick;
+
+            resetApplianceMenuItem.Enabled  = false;
+            resetApplianceMenuItem.Text     = (string)resourceManager.GetString("ResetApplianceMenuItem")!;
+            resetApplianceMenuItem.Click   += OnResetApplianceClick;
+
+            shutdownApplianceMenuItem.Enabled  = false;
+            shutdownApplianceMenuItem.Text     = (string)resourceManager.GetString("ShutdownApplianceMenuItem")!;
+            shutdownApplianceMenuItem.Click   += OnShutdownApplianceClick;
+
+            settingsMenuItem.Text           = (string)resourceManager.GetString("SettingsMenuItem")!;
+            settingsMenuItem.Click         += OnShowSettingsClick;
+
+            exitMenuItem.Text               = (string)resourceManager.GetString("ExitMenuItem")!;
+            exitMenuItem.Click             += OnExitDalvitecClick;
+
+            //
+            // Configure status checker
+            //
+
+            statusChecker = new ApplianceStatusChecker();
+
+            statusChecker.ApplianceStateChanged += OnOPCStatusChanged;
+            statusChecker.Start();
+        }
+
+        public void Dispose()
+        {
+            Log.Debug("Disposing notification tray");
+            statusChecker.Dispose();
+
+            notificationIcon?.Dispose();
+        }
+
+        private void UpdateOPCIconAndNotification()
+        {
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                string notificationTitle = resourceManager.GetString("NotificationToolTipTitle")!;
+                string notificationText;
+                
+                switch (lastKnownMachineState)
+                {
+                    case ApplianceMachineState.Unknown:
+                        managementLoginMenuItem.Enabled           = false;
+                        showApplianceMenuItem.Enabled             = false;
+                        startApplianceMenuItem.Enabled            = false;
+                        resetApplianceMenuItem.Enabled            = false;
+                        shutdownApplianceMenuItem.Enabled         = false;
+                        notificationText                          = (string)resourceManager.GetString("ApplianceMissingStateNotificationText")!;
+                        notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-error")!;
+                        notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                        notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
+                        break;
+                    case ApplianceMachineState.PoweredOff:
+                        managementLoginMenuItem.Enabled           = false;
+                        showApplianceMenuItem.Enabled             = true;
+                        startApplianceMenuItem.Enabled            = true;
+                        resetApplianceMenuItem.Enabled            = false;
+                        shutdownApplianceMenuItem.Enabled         = false;
+                        notificationText                          = (string)resourceManager.GetString("AppliancePoweredOffNotificationText")!;
+                        notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-stopped")!;
+                        notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                        notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
+                        break;
+                    case ApplianceMachineState.StartingUp:
+                        managementLoginMenuItem.Enabled           = false;
+                        showApplianceMenuItem.Enabled             = true;
+                        startApplianceMenuItem.Enabled            = false;
+                        resetApplianceMenuItem.Enabled            = true;
+                        shutdownApplianceMenuItem.Enabled         = true;
+                        notificationText                          = (string)resourceManager.GetString("ApplianceStartingUpNotificationText")!;
+                        notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-starting")!;
+                        notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                        notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
+                        break;
+                    case ApplianceMachineState.ShuttingDown:
+                        managementLoginMenuItem.Enabled           = false;
+                        showApplianceMenuItem.Enabled             = true;
+                        startApplianceMenuItem.Enabled            = false;
+                        resetApplianceMenuItem.Enabled            = true;
+                        shutdownApplianceMenuItem.Enabled         = false;
+                        notificationText                          = (string)resourceManager.GetString("ApplianceShuttingDownNotificationText")!;
+                        notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-stopping")!;
+                        notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                        notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
+                        break;
+                    case ApplianceMachineState.PoweredOn:
+                        managementLoginMenuItem.Enabled           = true;
+                        showApplianceMenuItem.Enabled             = true;
+                        startApplianceMenuItem.Enabled            = false;
+                        resetApplianceMenuItem.Enabled            = true;
+                        shutdownApplianceMenuItem.Enabled         = true;
+
+                        switch (lastKnownOpcState)
+                        {
+                            case OPCState.AVAILABLE_OK:
+                                notificationText                  = (string)resourceManager.GetString("ApplianceRunningOkStateNotificationText")!;
+                                notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-ok")!;
+                                notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                                notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
+                                break;
+                            case OPCState.AVAILABLE_WARNING:
+                                notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningWarningStateNotificationText")!, lastKnownOpcProblemCount);
+                                notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-orange")!;
+                                notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                                notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Warning);
+                                break;
+                            case OPCState.AVAILABLE_ERROR:
+                                notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningErrorStateNotificationText")!, lastKnownOpcProblemCount);
+                                notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-red")!;
+                                notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                                notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
+                                break;
+                            default:
+                                notificationText                  = (string)resourceManager.GetString("ApplianceRunningUnknownStateNotificationText")!;
+                                notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-red")!;
+                                notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                                notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
+                                break;
+                        }
+
+                        break;
+                    default:
+                        notificationText                          = (string)resourceManager.GetString("ApplianceUnknownStateNotificationText")!;
+                        notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec")!;
+                        notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
+                        notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
+                        break;
+                }
+            });
+        }
+
+        private void UpdateContextMenuInstanceList()
+        {
+            if (contextMenuUpdateRequired)
+            {
+                // Remove previous instance menu list
+
+                for (int index = 1; index <= previousInstanceCount; index++)
+                {
+                    menuStrip.Items.RemoveAt(MENUSTRIP_INSTANCE_INSERT_AT);
+                }
+
+                int currentInstanceCount = currentInstanceList?.Count() ?? 0;
+
+                // Add new list of instances
+
+                if (currentInstanceList != null)
+                {
+                    int insertAt = MENUSTRIP_INSTANCE_INSERT_AT;
+                    var formatString = resourceManager.GetString("OpenDalvitecInstanceMenuItem")!;
+
+                    foreach (var instance in currentInstanceList)
+                    {
+                        var toolStripOpenInstance = new ToolStripMenuItem(
+                            string.Format(formatString, instance.Name), 
+                            null, 
+                            OnOpenInstanceClick)
+                        {
+                            Tag = instance.AgentAppURL
+                        };
+
+                        menuStrip.Items.Insert(insertAt++, toolStripOpenInstance);
+                    }
+                }
+
+                // Redisplay context menu items 
+
+                separator2.Visible = currentInstanceCount > 0;
+
+                previousInstanceCount     = currentInstanceCount;
+                contextMenuUpdateRequired = false;
+            }
+        }
+
+        private void LaunchManagementInterface()
+        {
+            string   pfxFilename    = Path.Combine(App.Current.AppDataPath, "client.pfx");
+            var      httpHandler    = new HttpClientHandler()
+            {
+                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+            };
+
+            httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
+
+            var channelOptions = new GrpcChannelOptions()
+            {
+                HttpHandler = httpHandler
+            };
+
+            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            var client      = new ApplianceControlClient(channel);
+            var reply       = client.GenerateSessionUrl(new GRPC.GenerateSessionUrlRequest());
+            var sessionUrl  = reply.SessionURL;
+
+            if (!string.IsNullOrEmpty(sessionUrl))
+            {
+                Process.Start(new ProcessStartInfo(sessionUrl) { UseShellExecute = true });
+            }
+        }
+
+        private void OnOPCStatusChanged(ApplianceStatus applianceStatus)
+        {
+            currentInstanceList = applianceStatus.Instances;
+            contextMenuUpdateRequired = true;
+
+            if (lastKnownMachineState != applianceStatus.ApplianceMachineState ||
+                lastKnownOpcState != applianceStatus.OPCState ||
+                lastKnownOpcProblemCount != applianceStatus.ProblemCount)
+            {
+                lastKnownMachineState    = applianceStatus.ApplianceMachineState;
+                lastKnownOpcState        = applianceStatus.OPCState;
+                lastKnownOpcProblemCount = applianceStatus.ProblemCount;
+
+                UpdateOPCIconAndNotification();
+            }
+        }
+
+        private void OnMenuStripOpening(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            UpdateContextMenuInstanceList();
+        }
+
+        private void OnOpenInstanceClick(object? sender, EventArgs e)
+        {
+            var url = (string)((ToolStripMenuItem)sender!).Tag;
+
+            if (!string.IsNullOrEmpty(url))
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            }
+        }
+
+        private void OnNotificationIconClick(object? sender, MouseEventArgs e)
+        {
+            if (e.Button == MouseButtons.Left)
+            {
+                LaunchManagementInterface();
+            }
+        }
+
+        private void OnManagementLoginClick(object? sender, EventArgs e)
+        {
+            LaunchManagementInterface();
+        }
+
+        private void OnShowSettingsClick(object? sender, EventArgs e)
+        {
+            var settingsWindow = App.Current.Services.GetRequiredService<SettingsWindow>();
+            settingsWindow.Show();
+        }
+
+        private void OnShowApplianceClick(object? sender, EventArgs e)
+        {
+
+        }
+
+        private void OnStartApplianceClick(object? sender, EventArgs e)
+        {
+            string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
+            var      httpHandler   = new HttpClientHandler()
+            {
+                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+            };
+
+            httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
+
+            var channelOptions = new GrpcChannelOptions()
+            {
+                HttpHandler = httpHandler
+            };
+            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            var client      = new ApplianceControlClient(channel);
+
+            client.StartAppliance(new StartApplianceRequest());
+        }
+
+        private void OnShutdownApplianceClick(object? sender, EventArgs e)
+        {
+            string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
+            var      httpHandler   = new HttpClientHandler()
+            {
+                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+            };
+
+            httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
+
+            var channelOptions = new GrpcChannelOptions()
+            {
+                HttpHandler = httpHandler
+            };
+            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            var client      = new ApplianceControlClient(channel);
+
+            client.ShutdownAppliance(new ShutdownApplianceRequest());
+        }
+
+        private void OnResetApplianceClick(object? sender, EventArgs e)
+        {
+            string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
+            var      httpHandler   = new HttpClientHandler()
+            {
+                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+            };
+
+            httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
+
+            var channelOptions = new GrpcChannelOptions()
+            {
+                HttpHandler = httpHandler
+            };
+            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            var client      = new ApplianceControlClient(channel);
+
+            client.ResetAppliance(new ResetApplianceRequest());
+        }
+
+        private void OnExitDalvitecClick(object? sender, EventArgs e)
+        {
+            System.Windows.Application.Current.Shutdown();
+        }
+    }
+
+    internal partial class ProcessToken
+    {
+        private struct LUID
+        {
+            internal Int32 LowPart;
+            internal Int32 HighPart;
+        }
+        private struct TOKEN_PRIVILEGES
+        {
+            internal Int32 PrivilegeCount;
+
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+            internal Int32[] Privileges;
+        }
+
+        [DllImport("advapi32.dll", 
+            SetLastError = true, 
+            CharSet = CharSet.Auto)]
+        private static extern bool LookupPrivilegeValue(string lpSystemName, 
+                                                        string lpName,
+                                                        ref LUID lpLuid);
+
+        [DllImport("advapi32", 
+            SetLastError = true)]
+        [SuppressUnmanagedCodeSecurity]
+        private static extern Int32 OpenProcessToken(IntPtr ProcessHandle, 
+                                                     Int32 DesiredAccess, 
+                                                     ref IntPtr TokenHandle);
+
+        [DllImport("advapi32.dll", 
+            SetLastError = true, 
+            CharSet = CharSet.Auto)]
+        private static extern Int32 AdjustTokenPrivileges(IntPtr TokenHandle,
+                                                          Int32 DisableAllPrivileges, 
+                                                          IntPtr NewState, 
+                                                          Int32 BufferLength,
+                                                          IntPtr PreviousState, 
+                                                          ref Int32 ReturnLength);
+        
+        [DllImport("kernel32", 
+            SetLastError = true), 
+            SuppressUnmanagedCodeSecurity]
+        private static extern bool CloseHandle(IntPtr handle);
+
+        private const Int32 TOKEN_QUERY            = 0x00000008;
+        private const Int32 TOKEN_ADJUST_PRIVILEGES = 0x00000020;
+        private const Int32 SE_PRIVILEGE_ENABLED   = 0x00000002;
+
+        public static bool EnablePrivilege(string privilegeName)
+        {
+            return InternalEnablePrivilege(privilegeName, true);
+        }
+        
+        public static bool DisablePrivilege(string privilegeName)
+        {
+            return InternalEnablePrivilege(privilegeName, false);
+        }
+    }
+}

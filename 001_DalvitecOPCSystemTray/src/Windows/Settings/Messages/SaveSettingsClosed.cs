@@ -1,0 +1,5 @@
+using CommunityToolkit.Mvvm.Messaging.Messages;
+
+namespace Dalvitec.OPC.SystemTray.Windows.Settings.Messages;
+
+internal class SaveSettingsClosed : RequestMessage<string> { }

@@ -1,0 +1,21 @@
+using System;
+using WixToolset.Mba.Core;
+
+namespace Dalvitec.OPC.Bundle.Bootstrapper
+{
+    public class WixBAFactory : BaseBootstrapperApplicationFactory
+    {
+        protected override IBootstrapperApplication Create(IEngine engine, IBootstrapperCommand bootstrapperCommand)
+        {
+            try
+            {
+                return new Bootstrapper(engine, bootstrapperCommand);
+            }
+            catch (Exception ex)
+            {
+                engine.Log(LogLevel.Error, ex.ToString());
+                throw;
+            }
+        }
+    }
+}

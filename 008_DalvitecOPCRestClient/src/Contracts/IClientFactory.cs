@@ -1,0 +1,7 @@
+namespace Dalvitec.OPC.RestClient.Contracts
+{
+    public interface IClientFactory
+    {
+        public IClient Create(string ipAddress, string secret);
+    }
+}

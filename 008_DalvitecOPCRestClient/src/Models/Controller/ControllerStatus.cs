@@ -1,0 +1,9 @@
+namespace Dalvitec.OPC.RestClient.Models.Controller
+{
+    public class ControllerStatus
+    {
+        public string Status { get; set; }
+        public int ProblemCount { get; set; }
+    }
+
+}
