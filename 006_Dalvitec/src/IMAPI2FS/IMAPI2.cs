@@ -35,4 +35,64 @@ namespace IMAPI2FS
         FsiFileSystemUDF = 4,
         FsiFileSystemUnknown = 1073741824
     }
+    /// <summary>
+    /// The image stream; an IStream underneath, so it is cast to ComTypes.IStream to be read.
+    /// </summary>
+    [ComImport]
+    [Guid("0000000C-0000-0000-C000-000000000046")]
+    [TypeIdentifier]
+    public interface FsiStream
+    {
+    }
+
+    /// <summary>
+    /// A directory of the image; called through IDispatch, so only the DispId of each member must
+    /// match.
+    /// </summary>
+    [ComImport]
+    [Guid("2C941FDC-975B-59BE-A960-9A2A262853A5")]
+    [TypeIdentifier]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface IFsiDirectoryItem
+    {
+        [DispId(32)]
+        void AddTree([MarshalAs(UnmanagedType.BStr)] string sourceDirectory, bool includeBaseDirectory);
+    }
+
+    /// <summary>
+    /// The file system image made by CLSID 2C941FC5-975B-59BE-A960-9A2A262853A5, called through
+    /// IDispatch.
+    /// </summary>
+    [ComImport]
+    [Guid("2C941FE1-975B-59BE-A960-9A2A262853A5")]
+    [TypeIdentifier]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface MsftFileSystemImage
+    {
+        [DispId(0)]
+        IFsiDirectoryItem Root
+        {
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+        }
+
+        [DispId(2)]
+        int FreeMediaBlocks { get; set; }
+
+        [DispId(4)]
+        string VolumeName
+        {
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+            [param: In, MarshalAs(UnmanagedType.BStr)]
+            set;
+        }
+
+        [DispId(13)]
+        FsiFileSystems FileSystemsToCreate { get; set; }
+
+        [DispId(19)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        IFileSystemImageResult CreateResultImage();
+    }
 }

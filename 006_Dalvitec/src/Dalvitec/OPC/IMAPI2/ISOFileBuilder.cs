@@ -33,11 +33,11 @@ public partial class ISOFileBuilder : IDisposable
 	public void Add(string relativeFilePath, string content)
 	{
 		var fullFilePath =
-			Path.Combine(this.isoBuildRootPath, relativeFilePath);
+			Path.GetFullPath(Path.Combine(this.isoBuildRootPath, relativeFilePath));
 		var filePathDir =
 			Path.GetDirectoryName(fullFilePath);
-		// Path.Combine returns relativeFilePath unchanged when it is rooted, so its directory
-		// fails this prefix test.
+		// Path.Combine returns relativeFilePath unchanged when it is rooted, and GetFullPath
+		// resolves "..", so either way a path outside the root fails this prefix test.
 		if (filePathDir == null || !filePathDir.StartsWith(this.isoBuildRootPath, StringComparison.OrdinalIgnoreCase))
 		{
 			throw new IOException("Files saves to path outside ISO root.");
