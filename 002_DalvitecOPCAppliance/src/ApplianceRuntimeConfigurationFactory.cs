@@ -31,13 +31,13 @@ namespace Dalvitec.OPC.Appliance
             // must resolve Auto to a concrete type first.
             return runtimeType switch
             {
-                ApplianceRuntimeType.HyperV => new ApplianceRuntimeConfiguration
+                ApplianceRuntimeType.HYPERV => new ApplianceRuntimeConfiguration
                 {
                     DownloadUrl = hypervOptions.Value.ApplianceDownloadUrl,
                     LocalFileName = hypervOptions.Value.ApplianceLocalFileName,
                     StoragePath = hypervOptions.Value.ApplianceStoragePath,
                 },
-                ApplianceRuntimeType.VirtualBox => new ApplianceRuntimeConfiguration
+                ApplianceRuntimeType.VIRTUALBOX => new ApplianceRuntimeConfiguration
                 {
                     DownloadUrl = virtualboxOptions.Value.ApplianceDownloadUrl,
                     LocalFileName = virtualboxOptions.Value.ApplianceLocalFileName,

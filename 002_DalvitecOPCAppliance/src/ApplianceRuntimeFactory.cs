@@ -47,7 +47,7 @@ namespace Dalvitec.OPC.Appliance
 
             // With Auto the runtime stays null here and must come from Detect; an explicit type is
             // built at once.
-            if (applianceOptionsMonitor.CurrentValue.RuntimeType != ApplianceRuntimeType.Auto)
+            if (applianceOptionsMonitor.CurrentValue.RuntimeType != ApplianceRuntimeType.UNKNOWN)
             {
                 this.runtime = Create(applianceOptionsMonitor.CurrentValue.RuntimeType);
             }
@@ -85,7 +85,7 @@ namespace Dalvitec.OPC.Appliance
             // ones RuntimeDetector builds.
             return runtimeType switch
             {
-                ApplianceRuntimeType.HyperV => OS.IsWorkstation ?
+                ApplianceRuntimeType.HYPERV => OS.IsWorkstation ?
                 new HyperVWorkstationRuntime(
                     applianceOptionsMonitor,
                     powershell,
@@ -98,7 +98,7 @@ namespace Dalvitec.OPC.Appliance
                     config,
                     null,
                     null),
-                ApplianceRuntimeType.VirtualBox => new VirtualBoxRuntime(
+                ApplianceRuntimeType.VIRTUALBOX => new VirtualBoxRuntime(
                     applianceOptionsMonitor,
                     powershell,
                     registry,

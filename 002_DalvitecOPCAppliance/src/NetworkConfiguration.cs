@@ -12,7 +12,7 @@ namespace Dalvitec.OPC.Appliance
         /// <summary>
         /// Computer's network mode
         /// </summary>
-        public NetworkMode NetworkMode { get; set; } = NetworkMode.Internal;
+        public NetworkMode NetworkMode { get; set; } = NetworkMode.BRIDGED;
         
         /// <summary>
         /// Network address allocated to Dalvitec

@@ -108,7 +108,7 @@ namespace Dalvitec.OPC.Appliance
             if (availableFeatures.Count() + installedFeatures.Count() == HYPERV_WORKSTATION_REQUIRED_FEATURES.Length)
             {
                 Log.Information("All Hyper-V features are available");
-                var hypervConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.HyperV);
+                var hypervConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.HYPERV);
                 // Both lists are passed on so the runtime can enable the disabled features later.
                 return new HyperVWorkstationRuntime(applianceOptions, powershell, hypervConfiguration, installedFeatures, availableFeatures);
             }
@@ -117,7 +117,7 @@ namespace Dalvitec.OPC.Appliance
                 // Any missing or unrecognised feature leads to VirtualBox even if Hyper-V is
                 // partly enabled.
                 Log.Information("One or more Hyper-V feature is missing. Falling back to VirtualBox.");
-                var virtualboxConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.VirtualBox);
+                var virtualboxConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.VIRTUALBOX);
                 return new VirtualBoxRuntime(applianceOptions, powershell, registry, virtualboxConfiguration);
             }
         }
@@ -158,7 +158,7 @@ namespace Dalvitec.OPC.Appliance
             if (availableFeatures.Count() + installedFeatures.Count() == HYPERV_SERVER_REQUIRED_FEATURES.Length)
             {
                 Log.Information("All Hyper-V features are available");
-                var hypervConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.HyperV);
+                var hypervConfiguration = applianceConfigurationFactory.Get(ApplianceRuntimeType.HYPERV);
                 return new HyperVServerRuntime(applianceOptions, powershell, hypervConfiguration, installedFeatures, availableFeatures);
             }
             else

@@ -1,4 +1,3 @@
-using Dalvitec.OPC.Appliance.Exceptions;
 using Dalvitec.OPC.Appliance.Models;
 
 namespace Dalvitec.OPC.Appliance.Contracts;

@@ -183,8 +183,8 @@ namespace Dalvitec.OPC.Appliance.HyperV
         public IApplianceRuntimeNetwork GetNetwork(NetworkMode networkMode)
         {
             return networkMode switch {
-                NetworkMode.HostOnly => new HyperVHostOnlyNetwork(PowerShell),
-                NetworkMode.Bridged => new HyperVBridgeNetwork(PowerShell),
+                NetworkMode.HOST_ONLY => new HyperVHostOnlyNetwork(PowerShell),
+                NetworkMode.BRIDGED => new HyperVBridgeNetwork(PowerShell),
                 _ => throw new Exception($"Unsupported network mode {networkMode.ToString()}"),
             };
         }

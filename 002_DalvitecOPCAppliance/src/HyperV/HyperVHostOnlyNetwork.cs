@@ -64,7 +64,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
 
             Log.Information("Assigning new IP address to adapter: {0}", networkConfiguration.GatewayIPAddress);
             PowerShell.Execute(
-                $"New-NetIPAddress -InterfaceIndex {networkAdapter.InterfaceIndex} -IPAddress {networkConfiguration.GatewayIPAddress} -PrefixLength {System.Net.IPNetwork.ToCidr(IPAddress.Parse(networkConfiguration.Subnet))} -AddressFamily IPv4"
+                $"New-NetIPAddress -InterfaceIndex {networkAdapter.InterfaceIndex} -IPAddress {networkConfiguration.GatewayIPAddress} -PrefixLength {System.Net.IPNetwork2.ToCidr(IPAddress.Parse(networkConfiguration.Subnet))} -AddressFamily IPv4"
             );
 
             Log.Information("Recreating NAT for adapter");
@@ -81,7 +81,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
             }
 
             PowerShell.Execute(
-                $"New-NetNat -Name {Name} -InternalIPInterfaceAddressPrefix {networkConfiguration.NetworkAddress}/{System.Net.IPNetwork.ToCidr(IPAddress.Parse(networkConfiguration.Subnet))}"
+                $"New-NetNat -Name {Name} -InternalIPInterfaceAddressPrefix {networkConfiguration.NetworkAddress}/{System.Net.IPNetwork2.ToCidr(IPAddress.Parse(networkConfiguration.Subnet))}"
             );
 
             // Clears old mappings; a failure, for example when there are none, is ignored.

@@ -22,7 +22,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
             
         }
 
-        public override ApplianceRuntimeType RuntimeType => ApplianceRuntimeType.HyperVServer;
+        public override ApplianceRuntimeType RuntimeType => ApplianceRuntimeType.HYPERV;
         /// <summary>
         /// Installed only when no required feature is reported as disabled.
         /// </summary>

@@ -23,9 +23,9 @@ namespace Dalvitec.OPC.Appliance.HyperV
         }
 
         /// <summary>
-        /// Reports the HyperVServer type, the same value as the server runtime.
+        /// Reports HYPERV, the same value as the server runtime.
         /// </summary>
-        public override ApplianceRuntimeType RuntimeType => ApplianceRuntimeType.HyperVServer;
+        public override ApplianceRuntimeType RuntimeType => ApplianceRuntimeType.HYPERV;
         
         public override bool IsInstalled => disabledFeatures.Count == 0;
 

@@ -25,7 +25,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
         /// <summary>
         /// Network mode
         /// </summary>
-        public NetworkMode Mode { get; } = Configuration.NetworkMode.Internal;
+        public NetworkMode Mode { get; } = Configuration.NetworkMode.BRIDGED;
 
         /// <summary>
         /// Name of network

@@ -26,7 +26,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
         /// <summary>
         /// Network mode
         /// </summary>
-        public NetworkMode Mode { get; } = Configuration.NetworkMode.External;
+        public NetworkMode Mode { get; } = Configuration.NetworkMode.HOST_ONLY;
 
         /// <summary>
         /// Name of network

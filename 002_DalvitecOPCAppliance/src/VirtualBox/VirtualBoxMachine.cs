@@ -267,12 +267,12 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                     vboxMachine.LockMachine(session, global::VirtualBox.LockType.LockType_Write);
 
                     INetworkAdapter adapter = session.Machine.GetNetworkAdapter(0);
-                    if (network.Mode == NetworkMode.BRIDGE)
+                    if (network.Mode == NetworkMode.BRIDGED)
                     {
                         adapter.AttachmentType = NetworkAttachmentType.NetworkAttachmentType_Bridged;
                         adapter.BridgedInterface = network.Name;
                     }
-                    else if (network.Mode == NetworkMode.HOST_ONLY || network.Mode == NetworkMode.HOST_ONLY_WITH_NAT)
+                    else if (network.Mode == NetworkMode.HOST_ONLY || network.Mode == NetworkMode.NAT)
                     {
                         adapter.AttachmentType = NetworkAttachmentType.NetworkAttachmentType_NATNetwork;
                         adapter.NATNetwork = network.Name;

@@ -319,8 +319,8 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             return networkMode switch
             {
                 NetworkMode.HOST_ONLY => new VirtualBoxHostOnlyNetwork(powerShell),
-                NetworkMode.HOST_ONLY_WITH_NAT => new VirtualBoxHostOnlyNetwork(powerShell),
-                NetworkMode.BRIDGE => new VirtualBoxBridgeNetwork(powerShell),
+                NetworkMode.NAT => new VirtualBoxHostOnlyNetwork(powerShell),
+                NetworkMode.BRIDGED => new VirtualBoxBridgeNetwork(powerShell),
                 _ => throw new Exception($"Unsupported network mode {networkMode.ToString()}"),
             };
         }
