@@ -1,0 +1,88 @@
+using System.Net;
+using System.Net.Sockets;
+using Dalvitec.OPC.RestClient;
+using Xunit;
+
+namespace Dalvitec.Tests.RestClient;
+
+[Collection("Controller")]
+public class RestClientTests
+{
+    private readonly ControllerFixture controller;
+    private readonly Client client = new("127.0.0.1", ControllerFixture.Key);
+
+    public RestClientTests(ControllerFixture controller) => this.controller = controller;
+
+    [Fact]
+    public void SessionUrlSkipsFirstRunAndFallsBackToTheBaseUrl()
+    {
+        var url = new Uri(client.GenerateSessionUrl());
+
+        Assert.Equal("/login", url.AbsolutePath);
+        Assert.Contains("skip-first-run=1", url.Query);
+        Assert.Contains("token=", url.Query);
+        Assert.Equal("https://127.0.0.1:29443/", new Client("127.0.0.1", "wrong-key").GenerateSessionUrl());
+    }
+
+    [Fact]
+    public void ReadyStatusIsTrueFromTheControllerAndFalseWhenNothingAnswers()
+    {
+        Assert.True(client.GetReadyStatus());
+
+        var silent = new TcpListener(IPAddress.Parse("127.0.0.2"), 29443);
+        silent.Start();
+        try
+        {
+            Assert.False(new Client("127.0.0.2", ControllerFixture.Key).GetReadyStatus());
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task CombinedStatusReadsStatusProblemsAndInstances()
+    {
+        var status = await client.GetCombinedStatus();
+
+        Assert.Equal("ok", status.Status);
+        Assert.Equal(controller.State.ProblemCount, status.ProblemCount);
+        Assert.Equal("https://127.0.0.1:29443/helpdesk/help", status.Instances["helpdesk"].Help_Centre);
+        Assert.Equal("https://127.0.0.1:29443/helpdesk/agent", status.Instances["helpdesk"].Agent_App);
+        Assert.Null(await new Client("127.0.0.1", "wrong-key").GetCombinedStatus());
+    }
+
+    [Fact]
+    public void ImportUploadsTheFileWithProgressAndStartsIt()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, new byte[4 * 1024 * 1024]);
+        var instanceId = "imported-" + Guid.NewGuid().ToString("N")[..6];
+        var importId = client.GenerateImportId();
+        var import = client.ImportInstance(importId, instanceId, file);
+        var progress = new List<double>();
+        import.UploadProgress += progress.Add;
+
+        Assert.True(import.Start());
+
+        Assert.Equal(new double[] { 25, 50, 75, 100 }, progress);
+        Assert.Equal("success", import.Status);
+        Assert.Contains(instanceId, client.GetInstances().Instances.Keys);
+        Assert.Equal(new FileInfo(file).Length, controller.State.Uploads.Values.Single(u => u.ImportId == importId).Offset);
+    }
+
+    [Fact]
+    public void RefusedImportStartLogsTheControllersErrorsAndFails()
+    {
+        var logs = LogCollector.Install();
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "backup");
+
+        var import = client.ImportInstance(client.GenerateImportId(), "helpdesk", file);
+
+        Assert.False(import.Start());
+        Assert.Contains(logs.Messages.ToList(), m => m.Contains("Instance import failed: The import could not be started.")
+            && m.Contains("The instance id is missing or already taken."));
+    }
+}
