@@ -9,8 +9,9 @@ using Xunit;
 namespace Dalvitec.Tests;
 
 /// <summary>
-/// The appliance controller stand-in on 127.0.0.1:29443, the port the REST client always calls;
-/// one for every test that needs it.
+/// The appliance controller stand-in on 127.0.0.1:29443, the port the REST client always calls.
+/// The "Machine" collection runs one test at a time: its tests share this machine's fixed ports,
+/// the application data folder and the VirtualBox stand-in's registry.
 /// </summary>
 public class ControllerFixture : IAsyncLifetime
 {
@@ -28,8 +29,8 @@ public class ControllerFixture : IAsyncLifetime
     public async Task DisposeAsync() => await App.DisposeAsync();
 }
 
-[CollectionDefinition("Controller")]
-public class ControllerCollection : ICollectionFixture<ControllerFixture> { }
+[CollectionDefinition("Machine")]
+public class MachineCollection : ICollectionFixture<ControllerFixture> { }
 
 /// <summary>
 /// Collects what the code logs through Serilog's static logger.

@@ -16,6 +16,7 @@ using Microsoft.Win32;
 using Sentry.Serilog;
 using Serilog;
 using Path = System.IO.Path;
+using Environment = System.Environment;
 
 namespace Dalvitec.OPC.ManagementCLI
 {
@@ -123,7 +124,7 @@ namespace Dalvitec.OPC.ManagementCLI
                                     o.DefaultTags.Add("VSBuildConfiguration", "release");
 
                                     // Send OS name to Sentry
-                                    using var hklm = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+                                    using var hklm = Registry.LocalMachine?.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
                                     // A missing key or value gives an empty tag instead of an
                                     // exception.
                                     var productName = hklm?.GetValue("ProductName")?.ToString();

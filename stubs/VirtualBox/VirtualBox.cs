@@ -493,13 +493,30 @@ internal static class Host
     {
         lock (gate)
         {
+            // The lock file keeps other processes (the service, a test) from writing in between.
+            using var fileLock = LockFile();
             var document = Load();
             var result = change(document.Root!);
-            Directory.CreateDirectory(HomePath);
             var temporary = FilePath + ".tmp";
             document.Save(temporary);
             File.Move(temporary, FilePath, overwrite: true);
             return result;
+        }
+    }
+
+    private static FileStream LockFile()
+    {
+        Directory.CreateDirectory(HomePath);
+        while (true)
+        {
+            try
+            {
+                return new FileStream(FilePath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(10);
+            }
         }
     }
 

@@ -13,6 +13,7 @@ using Xunit;
 
 namespace Dalvitec.Tests.Appliance;
 
+[Collection("Machine")]
 public class ApplianceTests
 {
     private readonly IConfigurationRoot configuration;

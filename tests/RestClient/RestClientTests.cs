@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dalvitec.Tests.RestClient;
 
-[Collection("Controller")]
+[Collection("Machine")]
 public class RestClientTests
 {
     private readonly ControllerFixture controller;

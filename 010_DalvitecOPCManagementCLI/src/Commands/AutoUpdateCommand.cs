@@ -1,10 +1,12 @@
 using System.CommandLine;
 using System.CommandLine.Invocation;
+using System.CommandLine.IO;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Dalvitec.OPC.ManagementCLI.Models;
+using Microsoft.Extensions.Configuration;
 using Microsoft.VisualBasic.FileIO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
@@ -27,10 +29,21 @@ internal class AutoUpdateCommand : Command
 
     public new class Handler : BaseCommandHandler
     {
+        private readonly string manifestUrl;
+
+        /// <summary>
+        /// The setting AutoUpdate:ManifestUrl (for example the environment variable
+        /// AutoUpdate__ManifestUrl) points the command at another manifest.
+        /// </summary>
+        public Handler(IConfiguration configuration)
+        {
+            manifestUrl = configuration["AutoUpdate:ManifestUrl"] ?? MANIFEST_URL;
+        }
+
         public override async Task<int> InvokeAsync(InvocationContext context)
         {
             var client = new HttpClient();
-            var manifestResponse = await client.GetAsync(MANIFEST_URL);
+            var manifestResponse = await client.GetAsync(manifestUrl);
 
             if (manifestResponse.IsSuccessStatusCode == false)
             {
@@ -49,7 +62,7 @@ internal class AutoUpdateCommand : Command
 
             if (manifest == null)
             {
-                context.Console.Error.WriteLine($"Failed to deserialise JSON manifest from URL: {MANIFEST_URL}");
+                context.Console.Error.WriteLine($"Failed to deserialise JSON manifest from URL: {manifestUrl}");
                 return 1;
             }
 

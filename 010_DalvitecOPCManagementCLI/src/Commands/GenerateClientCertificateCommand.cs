@@ -17,9 +17,9 @@ internal class GenerateClientCertificateCommand : Command
         /// <inheritdoc />
         public override Task<int> InvokeAsync(InvocationContext context)
         {
-            // Writes to the same fixed path that remove-vm loads as its client certificate. Always
-            // returns 0.
-            ServiceCertificate.GenerateClientCertificate(@"C:\ProgramData\Dalvitec\client.pfx", true);
+            // Writes to the same path under Program.AppDataPath that remove-vm loads as its client
+            // certificate. Always returns 0.
+            ServiceCertificate.GenerateClientCertificate(Path.Combine(Program.AppDataPath, "client.pfx"), true);
 
             return Task.FromResult(0);
         }

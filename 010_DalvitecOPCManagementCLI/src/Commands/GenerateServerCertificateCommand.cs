@@ -16,9 +16,9 @@ internal class GenerateServerCertificateCommand : Command
         /// <inheritdoc />
         public override Task<int> InvokeAsync(InvocationContext context)
         {
-            // Writes to the same fixed path that remove-vm uses to pin the local service
-            // certificate. Always returns 0.
-            ServiceCertificate.GenerateServerCertificate(@"C:\ProgramData\Dalvitec\service.pfx", true);
+            // Writes to the same path under Program.AppDataPath that remove-vm uses to pin the local
+            // service certificate. Always returns 0.
+            ServiceCertificate.GenerateServerCertificate(Path.Combine(Program.AppDataPath, "service.pfx"), true);
 
             return Task.FromResult(0);
         }

@@ -76,11 +76,11 @@ internal class ImportLegacyConfigurationCommand : Command
             {
                 case "hyperv":
                 case "hyper-v":
-                    config.Appliance.RuntimeType = ApplianceRuntimeType.HyperV;
+                    config.Appliance.RuntimeType = ApplianceRuntimeType.HYPERV;
                     break;
 
                 case "virtualbox":
-                    config.Appliance.RuntimeType = ApplianceRuntimeType.VirtualBox;
+                    config.Appliance.RuntimeType = ApplianceRuntimeType.VIRTUALBOX;
                     break;
             }
 
@@ -88,11 +88,11 @@ internal class ImportLegacyConfigurationCommand : Command
             // order.
             switch (config.Appliance.RuntimeType)
             {
-                case ApplianceRuntimeType.HyperV:
+                case ApplianceRuntimeType.HYPERV:
                     config.Appliance.VMPath = @"C:\Dalvitec On-Premise\dalvitec-hyperv";
                     break;
 
-                case ApplianceRuntimeType.VirtualBox:
+                case ApplianceRuntimeType.VIRTUALBOX:
                     config.Appliance.VMPath = @"C:\Dalvitec On-Premise\dalvitec-virtualbox";
                     break;
             }
@@ -102,8 +102,8 @@ internal class ImportLegacyConfigurationCommand : Command
             config.Appliance.Name = legacySettings["VM Name"].Value;
             config.Appliance.Secret = legacySettings["Authentication Token"].Value;
             // Imported setups always use static, manually assigned addressing.
-            config.Network.NetworkMode = NetworkMode.Static;
-            config.Network.IPAllocationStrategy = IPAllocationStrategy.Manual;
+            config.Network.NetworkMode = NetworkMode.BRIDGED;
+            config.Network.IPAllocationStrategy = IPAllocationStrategy.STATIC;
             config.Network.IPAddress = legacySettings["VM Ip Address"].Value;
 
             // The object starts from a new OptionsRoot, so any option not set above is written

@@ -7,6 +7,7 @@ using Dalvitec.OPC.Configuration.Options;
 using Dalvitec.OPC.GRPC;
 using Grpc.Net.Client;
 using Microsoft.Extensions.Options;
+using ApplianceRuntimeType = Dalvitec.OPC.Configuration.ApplianceRuntimeType;
 
 namespace Dalvitec.OPC.ManagementCLI.Commands;
 
@@ -48,11 +49,11 @@ public class RemoveVMCommand : Command
         public override Task<int> InvokeAsync(InvocationContext context)
         {
             // With no runtime type configured, nothing is contacted and the exit code is 0.
-            if (applianceOptions.RuntimeType != ApplianceRuntimeType.None)
+            if (applianceOptions.RuntimeType != ApplianceRuntimeType.UNKNOWN)
             {
                 context.Console.WriteLine("Unregistering VM");
-                var certificatePath = @"C:\ProgramData\Dalvitec\client.pfx";
-                var serviceCertificatePath = @"C:\ProgramData\Dalvitec\service.pfx";
+                var certificatePath = Path.Combine(Program.AppDataPath, "client.pfx");
+                var serviceCertificatePath = Path.Combine(Program.AppDataPath, "service.pfx");
                 // Optional. Without it, only server certificates that pass normal validation are
                 // accepted.
                 var serviceCertificate = File.Exists(serviceCertificatePath) ? new X509Certificate2(serviceCertificatePath) : null;

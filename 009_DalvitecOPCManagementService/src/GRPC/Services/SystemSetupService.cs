@@ -6,6 +6,9 @@ using Dalvitec.OPC.GRPC;
 using Grpc.Core;
 using Dalvitec.OPC.Configuration.Options;
 using Microsoft.Extensions.Options;
+using ConfigurationType = Dalvitec.OPC.ManagementService.SystemSetup.ConfigurationType;
+using ExecutionStatus = Dalvitec.OPC.ManagementService.SystemSetup.ExecutionStatus;
+using MigrationPreference = Dalvitec.OPC.ManagementService.SystemSetup.MigrationPreference;
 
 namespace Dalvitec.OPC.ManagementService.GRPC.Services;
 
@@ -58,8 +61,8 @@ public class SystemSetupService : Dalvitec.OPC.GRPC.SystemSetup.SystemSetupBase
         // every other mode it stays empty.
         string secureAccessHost = string.Empty;
         if (
-            request.NetworkMode == NetworkMode.Static
-            && request.IPv4AllocationStrategy == IPAllocationStrategy.User
+            request.NetworkMode == NetworkMode.Bridged
+            && request.IPv4AllocationStrategy == IPAllocationStrategy.Static
         )
         {
             secureAccessHost = request.IPv4Address;
@@ -67,13 +70,13 @@ public class SystemSetupService : Dalvitec.OPC.GRPC.SystemSetup.SystemSetupBase
 
         ConvergeRequest convergeRequest = new ConvergeRequest()
         {
-            ConfigurationType = request.ConfigurationType,
+            ConfigurationType = (ConfigurationType)request.ConfigurationType,
             ApplianceName = "Dalvitec",
-            MigrationPreference = request.MigrationPreference,
+            MigrationPreference = (MigrationPreference)request.MigrationPreference,
             ApplianceAPISecret = applianceAPISecret,
             SecureAccessHost = secureAccessHost,
-            NetworkMode = request.NetworkMode,
-            IPv4AllocationStrategy = request.IPv4AllocationStrategy,
+            NetworkMode = (Configuration.NetworkMode)request.NetworkMode,
+            IPv4AllocationStrategy = (Configuration.IPAllocationStrategy)request.IPv4AllocationStrategy,
             IPv4NetworkAddress = request.IPv4NetworkAddress,
             IPv4Address = request.IPv4Address,
             IPv4Subnet = request.IPv4Subnet,
@@ -119,7 +122,7 @@ public class SystemSetupService : Dalvitec.OPC.GRPC.SystemSetup.SystemSetupBase
             systemSetupRunner.ExecutionStatus.ToString()
         );
         return Task.FromResult(
-            new SystemSetupExecutionStatusResponse() { ExecutionStatus = systemSetupRunner.ExecutionStatus, }
+            new SystemSetupExecutionStatusResponse() { ExecutionStatus = (Dalvitec.OPC.GRPC.ExecutionStatus)systemSetupRunner.ExecutionStatus, }
         );
     }
 

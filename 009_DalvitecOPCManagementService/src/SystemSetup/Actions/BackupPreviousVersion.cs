@@ -17,7 +17,7 @@ public class BackupPreviousVersion : BaseAction
 
     public override bool ConvergeApplies(SetupContext context)
     {
-        return context.ConvergeRequest.ConfigurationType == ConfigurationType.RECONFIGURE_AND_MIGRATE &&
+        return context.ConvergeRequest.ConfigurationType == ConfigurationType.FULL_INSTALL &&
                context.ConvergeRequest.MigrationPreference == MigrationPreference.MIGRATE;
     }
 

@@ -16,7 +16,7 @@ public class DisablePreviousVersion : BaseAction
 
     public override bool ConvergeApplies(SetupContext context)
     {
-        return context.ConvergeRequest.ConfigurationType == ConfigurationType.RECONFIGURE_AND_MIGRATE &&
+        return context.ConvergeRequest.ConfigurationType == ConfigurationType.FULL_INSTALL &&
                 (context.ConvergeRequest.MigrationPreference == MigrationPreference.DISABLE ||
                 context.ConvergeRequest.MigrationPreference == MigrationPreference.MIGRATE);
     }

@@ -21,7 +21,7 @@ namespace Dalvitec.OPC.ManagementService.SystemSetup.Actions
 
         public override bool ConvergeApplies(SetupContext context)
         {
-            return context.ConvergeRequest.ConfigurationType == ConfigurationType.MUTATE_INSTANCE_AND_RECONFIGURE_ONLY
+            return context.ConvergeRequest.ConfigurationType == ConfigurationType.FULL_INSTALL
                 && context.ConvergeRequest.MigrationPreference == MigrationPreference.MIGRATE;
         }
 

@@ -18,7 +18,7 @@ namespace Dalvitec.OPC.ManagementService.SystemSetup.Actions
 
         public override bool ConvergeApplies(SetupContext context)
         {
-            return context.ConvergeRequest.ConfigurationType == ConfigurationType.MUTATE_INSTANCE_AND_RECONFIGURE_ONLY
+            return context.ConvergeRequest.ConfigurationType == ConfigurationType.FULL_INSTALL
                 && !context.ApplianceRuntime.IsInstalled;
         }
 
@@ -36,7 +36,7 @@ namespace Dalvitec.OPC.ManagementService.SystemSetup.Actions
 
             // A reboot result saves state and flags a reboot rather than continuing as if the
             // runtime were usable.
-            if (result == RuntimeInstallResult.REQUIRES_REBOOT)
+            if (result == RuntimeInstallResult.REBOOT_REQUIRED)
             {
                 context.SaveStateAndFlagForReboot();
             }

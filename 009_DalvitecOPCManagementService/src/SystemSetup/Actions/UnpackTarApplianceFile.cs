@@ -34,8 +34,8 @@ namespace Dalvitec.OPC.ManagementService.SystemSetup.Actions
 
         public override bool ConvergeApplies(SetupContext context)
         {
-            return context.ConvergeRequest.ConfigurationType == ConfigurationType.MUTATE_INSTANCE_AND_RECONFIGURE_ONLY
-                && context.ApplianceRuntime.RuntimeType == ApplianceRuntimeType.WSL2;
+            return context.ConvergeRequest.ConfigurationType == ConfigurationType.FULL_INSTALL
+                && context.ApplianceRuntime.RuntimeType == ApplianceRuntimeType.VIRTUALBOX;
         }
 
         public override void Apply(SetupContext context, ISystemSetupRunner.ProgressChangeHandler progressChangeHandler, CancellationTokenSource cts)

@@ -145,7 +145,7 @@ public class UserDataGenerator
             isoFileBuilder.Add(USER_DATA_FILE_PATH, userDataString);
 
             // Override the network config
-            if (networkIPAllocationStrategy == IPAllocationStrategy.Static)
+            if (networkIPAllocationStrategy == IPAllocationStrategy.STATIC)
             {
                 string nameServers = String.Join(",", networkDns1, networkDns2);
                 // Reached only for Static, where the address, subnet, gateway and DNS values are
