@@ -22,9 +22,9 @@ public static class VirtualBoxHost
 
     public static void Ensure() { }
 
-    public static string RegisterMachine(string state = "MachineState_PoweredOff", string guestIP = "127.0.0.1", bool controller = false)
+    public static string RegisterMachine(string state = "MachineState_PoweredOff", string guestIP = "127.0.0.1", bool controller = false, string? name = null)
     {
-        var name = "vm-" + Guid.NewGuid().ToString("N")[..8];
+        name ??= "vm-" + Guid.NewGuid().ToString("N")[..8];
         lock (gate)
         {
             var document = System.IO.File.Exists(File) ? XDocument.Load(File) : new XDocument(new XElement("VirtualBox"));
