@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Dalvitec.OPC.GRPC;
-using Dalvitec.OPC.GRPC.ApplianceControl;
-using Dalvitec.OPC.GRPC.Configuration;
+using static Dalvitec.OPC.GRPC.ApplianceControl;
+using static Dalvitec.OPC.GRPC.Configuration;
 using Dalvitec.OPC.SystemTray.DependencyInjection;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;
@@ -19,6 +19,9 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Windows;
+using Application = System.Windows.Application;
+using Dalvitec.OPC.SystemTray.Enums;
+using Environment = System.Environment;
 
 namespace Dalvitec.OPC.SystemTray {
     public partial class App : Application, IRecipient<SetupWizardClosed>, IRecipient<SaveSettingsClosed> {
@@ -79,7 +82,7 @@ namespace Dalvitec.OPC.SystemTray {
             if (!setupCompleted) {
                 
                 // Check if not closed via the cancel button
-                if (message.Result != SetupWizardResult.Cancelled) {
+                if (message.Result != WizardCloseResult.CANCELLED) {
                     Application.Current.Shutdown();
                     return;
                 }

@@ -47,7 +47,7 @@ namespace Dalvitec.OPC.SystemTray
                     o.MinimumBreadcrumbLevel = LogEventLevel.Debug;
                     o.DefaultTags.Add("VSBuildConfiguration", "release");
 
-                    using (var ntCurrentVersion = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                    using (var ntCurrentVersion = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                     {
                         var productName = ntCurrentVersion?.GetValue("ProductName")?.ToString();
                         o.DefaultTags.Add("os.full_name", productName ?? string.Empty);

@@ -21,6 +21,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 using static Dalvitec.OPC.GRPC.ApplianceControl;
+using ApplianceMachineState = Dalvitec.OPC.GRPC.ApplianceMachineState;
 
 namespace Dalvitec.OPC.SystemTray
 {
@@ -148,7 +149,7 @@ namespace Dalvitec.OPC.SystemTray
                 
                 switch (lastKnownMachineState)
                 {
-                    case ApplianceMachineState.Unknown:
+                    case ApplianceMachineState.Missing:
                         managementLoginMenuItem.Enabled           = false;
                         showApplianceMenuItem.Enabled             = false;
                         startApplianceMenuItem.Enabled            = false;
@@ -159,7 +160,7 @@ namespace Dalvitec.OPC.SystemTray
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
                         break;
-                    case ApplianceMachineState.PoweredOff:
+                    case ApplianceMachineState.Off:
                         managementLoginMenuItem.Enabled           = false;
                         showApplianceMenuItem.Enabled             = true;
                         startApplianceMenuItem.Enabled            = true;
@@ -170,7 +171,7 @@ namespace Dalvitec.OPC.SystemTray
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
                         break;
-                    case ApplianceMachineState.StartingUp:
+                    case ApplianceMachineState.Starting:
                         managementLoginMenuItem.Enabled           = false;
                         showApplianceMenuItem.Enabled             = true;
                         startApplianceMenuItem.Enabled            = false;
@@ -181,7 +182,7 @@ namespace Dalvitec.OPC.SystemTray
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
                         break;
-                    case ApplianceMachineState.ShuttingDown:
+                    case ApplianceMachineState.Stopping:
                         managementLoginMenuItem.Enabled           = false;
                         showApplianceMenuItem.Enabled             = true;
                         startApplianceMenuItem.Enabled            = false;
@@ -192,7 +193,7 @@ namespace Dalvitec.OPC.SystemTray
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
                         break;
-                    case ApplianceMachineState.PoweredOn:
+                    case ApplianceMachineState.Running:
                         managementLoginMenuItem.Enabled           = true;
                         showApplianceMenuItem.Enabled             = true;
                         startApplianceMenuItem.Enabled            = false;
@@ -201,19 +202,19 @@ namespace Dalvitec.OPC.SystemTray
 
                         switch (lastKnownOpcState)
                         {
-                            case OPCState.AVAILABLE_OK:
+                            case OPCState.AvailableOk:
                                 notificationText                  = (string)resourceManager.GetString("ApplianceRunningOkStateNotificationText")!;
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-ok")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
                                 break;
-                            case OPCState.AVAILABLE_WARNING:
+                            case OPCState.AvailableWarning:
                                 notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningWarningStateNotificationText")!, lastKnownOpcProblemCount);
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-orange")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Warning);
                                 break;
-                            case OPCState.AVAILABLE_ERROR:
+                            case OPCState.AvailableError:
                                 notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningErrorStateNotificationText")!, lastKnownOpcProblemCount);
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-red")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));

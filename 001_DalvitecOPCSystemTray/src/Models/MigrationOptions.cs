@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Dalvitec.OPC.SystemTray.Enums;
+using Dalvitec.OPC.GRPC;
 
 namespace Dalvitec.OPC.SystemTray.Models;
 
@@ -7,7 +7,7 @@ public class MigrationOptions
 {
     public int? PreviousBuildNumber { get; set; }
     public bool IsMigrationPermitted { get; set; }
-    public MigrationStrategy MigrationPreference { get; set; }
+    public MigrationPreference MigrationPreference { get; set; }
 
     private const int MINIMUM_V5_BUILD_NUMBER = 53496;
 

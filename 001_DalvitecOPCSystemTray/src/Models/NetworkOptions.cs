@@ -8,9 +8,9 @@ public class NetworkOptions
 {
     public const string OPTION_NAME = "Network";
 
-    public NetworkIPAllocationStrategy IPAllocationStrategy { get; set; }
+    public IPAllocationStrategy IPAllocationStrategy { get; set; }
     public uint? ExistingInterfaceIndex { get; set; }
-    public Configuration.NetworkMode NetworkMode { get; set; } = Configuration.NetworkMode.HostOnly;
+    public Configuration.NetworkMode NetworkMode { get; set; } = Configuration.NetworkMode.HOST_ONLY;
     public string NetworkAddress { get; set; } = string.Empty;
 
     [XmlElement(IsNullable = false)]

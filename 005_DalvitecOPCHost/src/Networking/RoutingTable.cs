@@ -15,18 +15,45 @@ namespace Dalvitec.OPC.Host.Networking
   {
     private readonly List<RouteEntry> routes;
 
-    /// <summary>
-    /// The constructor fills nothing, so routes stays null and HasNetworkOverlap throws on any
-    /// table built by Read.
-    /// </summary>
-    private RoutingTable() { }
+    private RoutingTable(List<RouteEntry> routes)
+    {
+      this.routes = routes;
+    }
 
     [DllImport("iphlpapi", CharSet = CharSet.Auto)]
     private static extern int GetIpForwardTable(IntPtr pIpForwardTable, ref int pdwSize, bool bOrder);
 
+    /// <summary>
+    /// Reads the host's IPv4 routes: the table is a route count followed by its rows.
+    /// </summary>
     public static RoutingTable Read()
     {
-      return new RoutingTable();
+      int size = 0;
+      // The first call only reports the buffer size the table needs.
+      GetIpForwardTable(IntPtr.Zero, ref size, true);
+      var buffer = Marshal.AllocHGlobal(size);
+      try
+      {
+        var result = GetIpForwardTable(buffer, ref size, true);
+        if (result != 0)
+        {
+          throw new System.ComponentModel.Win32Exception(result);
+        }
+
+        var table = Marshal.PtrToStructure<IPForwardTable>(buffer);
+        var rowSize = Marshal.SizeOf<IpForwardTableRow>();
+        var routes = new List<RouteEntry>();
+        for (var i = 0; i < table.Size; i++)
+        {
+          var row = Marshal.PtrToStructure<IpForwardTableRow>(buffer + Marshal.SizeOf<IPForwardTable>() + i * rowSize);
+          routes.Add(new RouteEntry(new IPAddress(row.Destination), new IPAddress(row.Mask), row.IfIndex));
+        }
+        return new RoutingTable(routes);
+      }
+      finally
+      {
+        Marshal.FreeHGlobal(buffer);
+      }
     }
 
     /// <summary>

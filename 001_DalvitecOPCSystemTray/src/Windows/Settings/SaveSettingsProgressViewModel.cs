@@ -66,10 +66,10 @@ public class SaveSettingsProgressViewModel : ObservableRecipient
 
                 client.StartSystemSetup(new GRPC.StartSystemSetupRequest()
                 {
-                    ConfigurationType = GRPC.ConfigurationType.Existing,
+                    ConfigurationType = GRPC.ConfigurationType.ReconfigureOnly,
                     MigrationPreference = GRPC.MigrationPreference.None,
-                    NetworkMode = Configuration.Network.NetworkMode,
-                    IPv4AllocationStrategy = Configuration.Network.IPAllocationStrategy,
+                    NetworkMode = (GRPC.NetworkMode)Configuration.Network.NetworkMode,
+                    IPv4AllocationStrategy = (GRPC.IPAllocationStrategy)Configuration.Network.IPAllocationStrategy,
                     IPv4NetworkAddress = Configuration.Network.NetworkAddress,
                     IPv4Address = Configuration.Network.IpAddress,
                     IPv4Subnet = Configuration.Network.Subnet,
@@ -80,7 +80,7 @@ public class SaveSettingsProgressViewModel : ObservableRecipient
 
                 var executionStatus = client.GetSystemSetupExecutionStatus(new());
 
-                while (executionStatus.ExecutionStatus is GRPC.ExecutionStatus.InProgress or GRPC.ExecutionStatus.Pending)
+                while (executionStatus.ExecutionStatus is GRPC.ExecutionStatus.Applying or GRPC.ExecutionStatus.Unknown)
                 {
                     await StreamProgress(client);
                     executionStatus = client.GetSystemSetupExecutionStatus(new());

@@ -24,7 +24,7 @@ public class SettingsViewModel : ObservableRecipientValidator
 {
     private readonly ICommand okCommand;
 
-    public ObservableCollection<NetworkMode> NetworkModes { get; set; } = new() { new NetworkMode(Configuration.NetworkMode.HostOnly, "Run Dalvitec in an isolated network"), new NetworkMode(Configuration.NetworkMode.Bridge, "Run Dalvitec directly on the network") };
+    public ObservableCollection<NetworkMode> NetworkModes { get; set; } = new() { new NetworkMode(Configuration.NetworkMode.HOST_ONLY, "Run Dalvitec in an isolated network"), new NetworkMode(Configuration.NetworkMode.BRIDGED, "Run Dalvitec directly on the network") };
     public SettingsViewModel(IOptions<ApplianceOptions> applianceOptions)
     {
         this.applianceOptions = applianceOptions.Value;
@@ -32,7 +32,7 @@ public class SettingsViewModel : ObservableRecipientValidator
         this.selectedNetworkMode = NetworkModes[0];
     }
 
-    private Configuration.NetworkMode originalNetworkMode = Configuration.NetworkMode.HostOnly;
+    private Configuration.NetworkMode originalNetworkMode = Configuration.NetworkMode.HOST_ONLY;
     private string originalNetworkAddress = string.Empty;
     private string originalNetworkIPAddress = string.Empty;
     private string originalNetworkSubnetMask = string.Empty;
@@ -59,7 +59,7 @@ public class SettingsViewModel : ObservableRecipientValidator
     private readonly ApplianceOptions applianceOptions;
     private uint? existingNetworkInterfaceIndex;
 
-    private NetworkIPAllocationStrategy originalIPAllocationStrategy;
+    private IPAllocationStrategy originalIPAllocationStrategy;
 
     private NetworkMode selectedNetworkMode;
     public NetworkMode SelectedNetworkMode
@@ -133,23 +133,23 @@ public class SettingsViewModel : ObservableRecipientValidator
     }
 
 
-    private NetworkIPAllocationStrategy bridgedNetworkIPAllocationStrategy;
+    private IPAllocationStrategy bridgedNetworkIPAllocationStrategy;
 
     public bool IsBridgedNetworkIPAllocationFromDHCP
     {
-        get => this.bridgedNetworkIPAllocationStrategy == NetworkIPAllocationStrategy.DHCP;
+        get => this.bridgedNetworkIPAllocationStrategy == IPAllocationStrategy.DHCP;
         set
         {
-            if (value == true) { this.bridgedNetworkIPAllocationStrategy = NetworkIPAllocationStrategy.DHCP; }
+            if (value == true) { this.bridgedNetworkIPAllocationStrategy = IPAllocationStrategy.DHCP; }
         }
     }
 
     public bool IsBridgedNetworkIPAllocationStatic
     {
-        get => this.bridgedNetworkIPAllocationStrategy == NetworkIPAllocationStrategy.STATIC;
+        get => this.bridgedNetworkIPAllocationStrategy == IPAllocationStrategy.STATIC;
         set
         {
-            if (value == true) { this.bridgedNetworkIPAllocationStrategy = NetworkIPAllocationStrategy.STATIC; }
+            if (value == true) { this.bridgedNetworkIPAllocationStrategy = IPAllocationStrategy.STATIC; }
             this.OnPropertyChanged(nameof(BridgedNetworkStaticFieldsEnabled));
         }
     }
@@ -158,7 +158,7 @@ public class SettingsViewModel : ObservableRecipientValidator
 
     public bool BridgedNetworkStaticFieldsEnabled
     {
-        get => this.bridgedNetworkIPAllocationStrategy == NetworkIPAllocationStrategy.STATIC;
+        get => this.bridgedNetworkIPAllocationStrategy == IPAllocationStrategy.STATIC;
     }
 
 
@@ -214,16 +214,16 @@ public class SettingsViewModel : ObservableRecipientValidator
                 return;
             }
 
-            networkOptions.IPAllocationStrategy = NetworkIPAllocationStrategy.STATIC;
+            networkOptions.IPAllocationStrategy = IPAllocationStrategy.STATIC;
             networkOptions.NetworkAddress = this.hostOnlyNetworkNetworkAddress;
             networkOptions.Subnet = this.hostOnlyNetworkSubnetMask;
             networkOptions.Dns1 = this.hostOnlyNetworkDNS1;
             networkOptions.Dns2 = this.hostOnlyNetworkDNS2;
 
-            var network = System.Net.IPNetwork.Parse(networkOptions.NetworkAddress, CidrGuess.ClassFull);
-            var cidr = System.Net.IPNetwork.ToCidr(IPAddress.Parse(networkOptions.Subnet));
+            var network = System.Net.IPNetwork2.Parse(networkOptions.NetworkAddress, CidrGuess.ClassFull);
+            var cidr = System.Net.IPNetwork2.ToCidr(IPAddress.Parse(networkOptions.Subnet));
             var subNet = network.Subnet(cidr);
-            var range = subNet[subNet.Count - 1].ListIPAddress(FilterEnum.Usable);
+            var range = subNet[subNet.Count - 1].ListIPAddress(Filter.Usable);
             networkOptions.Gateway = range[0].ToString();
             networkOptions.IpAddress = range[1].ToString();
         }
@@ -247,7 +247,7 @@ public class SettingsViewModel : ObservableRecipientValidator
             throw new Exception("Unrecognised network mode");
         }
 
-        var optionsRoot = new OptionsRoot(this.applianceOptions, networkOptions, null);
+        var optionsRoot = new Models.OptionsRoot(this.applianceOptions, networkOptions, null);
         var progressWindow = App.Current.Services.GetRequiredService<SaveSettingsProgressWindow>();
         progressWindow.Configuration = optionsRoot;
         progressWindow.ShowDialog();
@@ -272,7 +272,7 @@ public class SettingsViewModel : ObservableRecipientValidator
         var grpcResponse = grpcClient.GetConfiguration(new GRPC.GetConfigurationRequest());
 
         this.originalNetworkMode = (Configuration.NetworkMode)grpcResponse.OptionsRoot.NetworkOptions.NetworkMode;
-        this.originalIPAllocationStrategy = (NetworkIPAllocationStrategy)grpcResponse.OptionsRoot.NetworkOptions.IPv4AllocationStrategy;
+        this.originalIPAllocationStrategy = (IPAllocationStrategy)grpcResponse.OptionsRoot.NetworkOptions.IPv4AllocationStrategy;
         this.originalNetworkAddress = grpcResponse.OptionsRoot.NetworkOptions.IPv4NetworkAddress;
         this.originalNetworkIPAddress = grpcResponse.OptionsRoot.NetworkOptions.IPv4Address;
         this.originalNetworkSubnetMask = grpcResponse.OptionsRoot.NetworkOptions.IPv4Subnet;
@@ -291,10 +291,10 @@ public class SettingsViewModel : ObservableRecipientValidator
             this.hostOnlyNetworkDNS1 = networkOptions.IPv4DNS1;
             this.hostOnlyNetworkDNS2 = networkOptions.IPv4DNS2;
         }
-        else if (networkOptions.NetworkMode == GRPC.NetworkMode.Bridge)
+        else if (networkOptions.NetworkMode == GRPC.NetworkMode.Bridged)
         {
             this.SelectedNetworkMode = this.NetworkModes[1];
-            this.bridgedNetworkIPAllocationStrategy = (NetworkIPAllocationStrategy)networkOptions.IPv4AllocationStrategy;
+            this.bridgedNetworkIPAllocationStrategy = (IPAllocationStrategy)networkOptions.IPv4AllocationStrategy;
             this.bridgedNetworkIPAddress = networkOptions.IPv4Address;
             this.bridgedNetworkSubnetMask = networkOptions.IPv4Subnet;
             this.bridgedNetworkDefaultGateway = networkOptions.IPv4Gateway;

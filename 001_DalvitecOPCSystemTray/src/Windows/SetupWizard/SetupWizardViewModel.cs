@@ -1,3 +1,4 @@
+using Dalvitec.OPC.SystemTray.Enums;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;

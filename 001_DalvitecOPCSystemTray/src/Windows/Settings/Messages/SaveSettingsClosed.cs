@@ -2,4 +2,4 @@ using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace Dalvitec.OPC.SystemTray.Windows.Settings.Messages;
 
-internal class SaveSettingsClosed : RequestMessage<string> { }
+public class SaveSettingsClosed : RequestMessage<string> { }

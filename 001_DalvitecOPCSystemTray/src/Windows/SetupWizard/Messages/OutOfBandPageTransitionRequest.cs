@@ -1,3 +1,4 @@
+using Dalvitec.OPC.SystemTray.Enums;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;

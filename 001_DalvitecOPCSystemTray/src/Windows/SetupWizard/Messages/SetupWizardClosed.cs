@@ -1,8 +1,9 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
+using Dalvitec.OPC.SystemTray.Enums;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;
 
-internal class SetupWizardClosed :
+public class SetupWizardClosed :
     RequestMessage<string>
 {
     /// <summary>

@@ -5,7 +5,8 @@ using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Contracts;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels.Contracts;
 using System.Windows;
 using System.Windows.Input;
-using static Dalvitec.OPC.SystemTray.ComponentModel.DataAttributes;
+using Dalvitec.OPC.SystemTray.ComponentModel.DataAttributes;
+using IPAllocationStrategy = Dalvitec.OPC.Configuration.IPAllocationStrategy;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
 {
@@ -123,7 +124,7 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
 
         public override bool Validate()
         {
-            model.Network.IPAllocationStrategy = isNetworkIPAllocationFromDHCP ? NetworkIPAllocationStrategy.DYNAMIC : NetworkIPAllocationStrategy.STATIC;
+            model.Network.IPAllocationStrategy = isNetworkIPAllocationFromDHCP ? IPAllocationStrategy.DHCP : IPAllocationStrategy.STATIC;
             if (IsNetworkIPAllocationFromDHCP)
             {
                 StaticIPAddress = string.Empty;
@@ -137,7 +138,7 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
 
         private void OnNetworkIPAllocationStrategyChanged()
         {
-            model.Network.IPAllocationStrategy = isNetworkIPAllocationFromDHCP ? NetworkIPAllocationStrategy.DYNAMIC : NetworkIPAllocationStrategy.STATIC;
+            model.Network.IPAllocationStrategy = isNetworkIPAllocationFromDHCP ? IPAllocationStrategy.DHCP : IPAllocationStrategy.STATIC;
         }
     }
 }

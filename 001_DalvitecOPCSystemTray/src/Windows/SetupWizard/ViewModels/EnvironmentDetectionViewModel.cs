@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Dalvitec.OPC.GRPC;
 using Dalvitec.OPC.SystemTray.Models;
-using Dalvitec.OPC.SystemTray.Models.MigrationOptions;
+using static Dalvitec.OPC.SystemTray.Models.MigrationOptions;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Contracts;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels.Contracts;
@@ -90,7 +90,7 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
                 Log.Information("Calling api");
                 DetectEnvironmentResponse response = client.DetectEnvironment(new DetectEnvironmentRequest());
 
-                if (response.ApplianceRuntime == ApplianceRuntimeType.NONE)
+                if (response.ApplianceRuntime == ApplianceRuntimeType.Unknown)
                 {
                     Log.Error("A valid runtime could not be found. Cannot continue");
                     environmentIssueDetected = true;
@@ -103,14 +103,14 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
                     var canMigrate = true;
                     foreach (var issue in response.PreviousVersion.PreMigrationIssue)
                     {
-                        model.Migration.PreMigrationIssues.Add(new PreMigrationIssue(issue.Message, issue.Required));
+                        model.Migration.PreMigrationIssues.Add(new MigrationOptions.PreMigrationIssue(issue.Message, issue.Required));
                         canMigrate = canMigrate && !issue.Required;
                     }
                     model.Migration.PreviousBuildNumber = response.PreviousVersion.BuildNumber;
                     model.Migration.IsMigrationPermitted = canMigrate;
                 }
                 Log.Information("Saving runtime to model");
-                model.Appliance.RuntimeType = response.ApplianceRuntime;
+                model.Appliance.RuntimeType = (Configuration.ApplianceRuntimeType)response.ApplianceRuntime;
                 model.Appliance.IsRuntimeInstalled = response.IsApplianceRuntimeInstalled;
                 if (response.HasExistingNetworkInterfaceIndex)
                 {

@@ -1,4 +1,5 @@
 using System.Net;
+using IPNetwork = System.Net.IPNetwork2;
 using System.Windows;
 using Dalvitec.OPC.SystemTray.ComponentModel.DataAttributes;
 using Dalvitec.OPC.SystemTray.Enums;
@@ -6,6 +7,7 @@ using Dalvitec.OPC.SystemTray.Models;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels.Contracts;
 
 using Serilog;
+using IPAllocationStrategy = Dalvitec.OPC.Configuration.IPAllocationStrategy;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels;
 /// <summary>
@@ -142,9 +144,9 @@ internal class HostOnlyNetworkSettingsViewModel : BaseViewModel, IHostOnlyNetwor
 			var subnetList = parsedNetwork.Subnet(cidrSubnetMask);
 
 			// https://www.rfc-editor.org/rfc/rfc3021.html#section-2.2 - Point to Point networks have a network address and a broadcast address which are exactly the same. Use the last IP address in the network for the client.
-			var ipAddressCollection =  subnetList[subnetList.Count - 1].ListIPAddress(FilterEnum.Usable);
+			var ipAddressCollection =  subnetList[subnetList.Count - 1].ListIPAddress(Filter.Usable);
 
-			this.model.Network.IPAllocationStrategy = NetworkIPAllocationStrategy.STATIC;
+			this.model.Network.IPAllocationStrategy = IPAllocationStrategy.STATIC;
 			this.model.Network.Gateway = ipAddressCollection[0].ToString();
 			this.model.Network.IpAddress = ipAddressCollection[1].ToString();
 

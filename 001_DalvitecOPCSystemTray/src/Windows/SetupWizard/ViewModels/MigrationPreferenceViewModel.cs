@@ -4,6 +4,7 @@ using Dalvitec.OPC.SystemTray.Enums;
 using Dalvitec.OPC.SystemTray.Models;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels.Contracts;
+using MigrationPreference = Dalvitec.OPC.GRPC.MigrationPreference;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels;
 /// <summary>
@@ -37,7 +38,7 @@ internal class MigrationPreferenceViewModel : BaseViewModel, IMigrationPreferenc
 			SetProperty(ref this.isMigrateExistingService, value);
 			if (value)
 			{
-				this.model.Migration.MigrationPreference = MigrationStrategy.MIGRATE;
+				this.model.Migration.MigrationPreference = MigrationPreference.Migrate;
 				// Tells the wizard to re-evaluate CanGoForward, which depends on the preference
 				// just set.
 				Messenger.Send<UIControlStatusChanged>();
@@ -54,7 +55,7 @@ internal class MigrationPreferenceViewModel : BaseViewModel, IMigrationPreferenc
 
 			if (value)
 			{
-				this.model.Migration.MigrationPreference = MigrationStrategy.DISABLE;
+				this.model.Migration.MigrationPreference = MigrationPreference.Disable;
 				Messenger.Send<UIControlStatusChanged>();
 			}
 		}
@@ -75,12 +76,12 @@ internal class MigrationPreferenceViewModel : BaseViewModel, IMigrationPreferenc
 	/// </summary>
 	public override bool CanGoForward()
 	{
-		return this.model.Migration.MigrationPreference != MigrationStrategy.NONE;
+		return this.model.Migration.MigrationPreference != MigrationPreference.None;
 	}
 
 	public override bool Validate()
 	{
-		return this.model.Migration.MigrationPreference != MigrationStrategy.NONE && base.Validate();
+		return this.model.Migration.MigrationPreference != MigrationPreference.None && base.Validate();
 	}
 
 	protected override void OnActivated()

@@ -13,6 +13,7 @@ using Dalvitec.OPC.SystemTray.Windows.SetupWizard.Messages;
 using Grpc.Core;
 using Grpc.Net.Client;
 using Serilog;
+using Environment = System.Environment;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels;
 
@@ -152,10 +153,10 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
                 {
                     // Start
                     var request = new StartSystemSetupRequest();
-                    request.ConfigurationType = ConfigurationType.Import;
+                    request.ConfigurationType = ConfigurationType.FullInstall;
                     request.MigrationPreference = this.model.Migration.MigrationPreference;
-                    request.NetworkMode = this.model.Network.NetworkMode;
-                    request.IPv4AllocationStrategy = this.model.Network.IPAllocationStrategy;
+                    request.NetworkMode = (NetworkMode)this.model.Network.NetworkMode;
+                    request.IPv4AllocationStrategy = (IPAllocationStrategy)this.model.Network.IPAllocationStrategy;
                     request.IPv4NetworkAddress = this.model.Network.NetworkAddress;
                     request.IPv4Address = this.model.Network.IpAddress;
                     request.IPv4Subnet = this.model.Network.Subnet;
@@ -173,17 +174,17 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
 
                     switch(statusResult.ExecutionStatus)
                     {
-                        case ExecutionStatus.RebootNeeded:
+                        case ExecutionStatus.PendingReboot:
                             {
                                 Application.Current.Dispatcher.Invoke(() => Messenger.Send(new RebootRequest()));
                                 break;
                             }
-                        case ExecutionStatus.Success:
+                        case ExecutionStatus.Completed:
                             {
                                 Application.Current.Dispatcher.Invoke(() => Messenger.Send(new OutOfBandPageTransitionRequest(GetNextPage(), WizardCloseResult.SUCCESS)));
                                 break;
                             }
-                        case ExecutionStatus.Cancelled:
+                        case ExecutionStatus.RolledBack:
                             if (isCancelled)
                             {
                                 Application.Current.Dispatcher.Invoke(() => Messenger.Send(new CancelledPageTransitionRequest()));
@@ -193,7 +194,7 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
                                 Application.Current.Dispatcher.Invoke(() => Messenger.Send(new FailurePageTransitionRequest()));
                             }
                             break;
-                        case ExecutionStatus.Failure:
+                        case ExecutionStatus.Aborted:
                             Application.Current.Dispatcher.Invoke(() => Messenger.Send(new FailurePageTransitionRequest()));
                             break;
                         default:

@@ -4,6 +4,8 @@ using Dalvitec.OPC.SystemTray.Enums;
 using Dalvitec.OPC.SystemTray.Models;
 using Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels.Contracts;
 using System.Windows;
+using IPAllocationStrategy = Dalvitec.OPC.Configuration.IPAllocationStrategy;
+using MigrationPreference = Dalvitec.OPC.GRPC.MigrationPreference;
 
 namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels;
 
@@ -15,7 +17,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Migration.MigrationPreference == MigrationStrategy.NONE)
+            if (this.model.Migration.MigrationPreference == MigrationPreference.None)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -27,7 +29,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Migration.MigrationPreference == MigrationStrategy.MIGRATE)
+            if (this.model.Migration.MigrationPreference == MigrationPreference.Migrate)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -39,7 +41,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Migration.MigrationPreference == MigrationStrategy.DISABLE)
+            if (this.model.Migration.MigrationPreference == MigrationPreference.Disable)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -51,7 +53,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Network.IPAllocationStrategy == NetworkIPAllocationStrategy.DHCP)
+            if (this.model.Network.IPAllocationStrategy == IPAllocationStrategy.DHCP)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -63,7 +65,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Network.IPAllocationStrategy == NetworkIPAllocationStrategy.STATIC)
+            if (this.model.Network.IPAllocationStrategy == IPAllocationStrategy.STATIC)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -75,7 +77,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.HYPER_V && this.model.Appliance.IsRuntimeInstalled)
+            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.HYPERV && this.model.Appliance.IsRuntimeInstalled)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -87,7 +89,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.HYPER_V && !this.model.Appliance.IsRuntimeInstalled)
+            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.HYPERV && !this.model.Appliance.IsRuntimeInstalled)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -99,7 +101,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.VIRTUAL_BOX && this.model.Appliance.IsRuntimeInstalled)
+            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.VIRTUALBOX && this.model.Appliance.IsRuntimeInstalled)
             {
                 return System.Windows.Visibility.Visible;
             }
@@ -111,7 +113,7 @@ internal class SummaryViewModel : BaseViewModel, ISummaryViewModel
     {
         get
         {
-            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.VIRTUAL_BOX && !this.model.Appliance.IsRuntimeInstalled)
+            if (this.model.Appliance.RuntimeType == ApplianceRuntimeType.VIRTUALBOX && !this.model.Appliance.IsRuntimeInstalled)
             {
                 return System.Windows.Visibility.Visible;
             }
