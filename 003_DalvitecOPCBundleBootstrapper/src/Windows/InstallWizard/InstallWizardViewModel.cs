@@ -10,7 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using static Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard.Messages;
+using Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard.Messages;
 
 namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard
 {

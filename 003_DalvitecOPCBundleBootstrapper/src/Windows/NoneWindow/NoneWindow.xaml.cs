@@ -52,7 +52,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
             this.action = action;
             this.display = display;
 
-            if (this.IsDalvitecv5Installed())
+            if (IsDalvitecv5Installed())
             {
                 Log.Information("Dalvitec v5 is installed. Dalvitec On-Premise cannot be installed alongside Dalvitec v5.");
                 this.Bootstrapper.Engine.Quit(1);
@@ -221,7 +221,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
             }
         }
 
-        private bool IsDalvitecv5Installed()
+        internal static bool IsDalvitecv5Installed()
         {            
             using var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Dalvitec\\Dalvitec");
 
