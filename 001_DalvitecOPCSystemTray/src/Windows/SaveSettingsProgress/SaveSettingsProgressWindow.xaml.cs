@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Dalvitec.OPC.SystemTray.Models;
+using Dalvitec.OPC.SystemTray.Windows.Settings.Messages;
 using Dalvitec.OPC.SystemTray.Windows.Settings;
 using System;
 using System.Runtime.InteropServices;
@@ -40,6 +42,8 @@ public partial class SaveSettingsProgressWindow : Window
         Application.Current.Dispatcher.Invoke(() =>
         {
             Close();
+            // The app restarts on this message, to follow the new configuration.
+            WeakReferenceMessenger.Default.Send(new SaveSettingsClosed());
             return;
         });
     }
