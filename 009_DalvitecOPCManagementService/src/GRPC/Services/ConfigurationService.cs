@@ -54,10 +54,11 @@ public class ConfigurationService : Dalvitec.OPC.GRPC.Configuration.Configuratio
             }
         };
 
-        // A runtime that is not configured, or a mode it has no network for, gives no index.
+        // The host-only network's interface, which the settings leave out of their route clash
+        // check; a runtime that is not configured gives none.
         try
         {
-            if (applianceRuntimeFactory.Runtime?.GetNetwork(network.NetworkMode).InterfaceIndex is uint interfaceIndex)
+            if (applianceRuntimeFactory.Runtime?.GetNetwork(Dalvitec.OPC.Configuration.NetworkMode.HOST_ONLY).InterfaceIndex is uint interfaceIndex)
             {
                 response.ExistingNetworkInterfaceIndex = interfaceIndex;
             }

@@ -22,18 +22,15 @@ public class EnvironmentService : Dalvitec.OPC.GRPC.Environment.EnvironmentBase
     private readonly IApplianceRuntimeFactory applianceRuntimeFactory;
     private readonly IProductScanner productScanner;
     private readonly IOptionsMonitor<ApplianceOptions> applianceOptions;
-    private readonly IOptionsMonitor<NetworkOptions> networkOptions;
 
     public EnvironmentService(
         IApplianceRuntimeFactory applianceRuntimeFactory,
         IProductScanner productScanner,
-        IOptionsMonitor<ApplianceOptions> applianceOptions,
-        IOptionsMonitor<NetworkOptions> networkOptions)
+        IOptionsMonitor<ApplianceOptions> applianceOptions)
     {
         this.applianceRuntimeFactory = applianceRuntimeFactory;
         this.productScanner = productScanner;
         this.applianceOptions = applianceOptions;
-        this.networkOptions = networkOptions;
     }
 
     public override Task<DetectEnvironmentResponse> DetectEnvironment(DetectEnvironmentRequest request, ServerCallContext context)
@@ -67,7 +64,8 @@ public class EnvironmentService : Dalvitec.OPC.GRPC.Environment.EnvironmentBase
 
         if (runtime.IsInstalled)
         {
-            if (runtime.GetNetwork(networkOptions.CurrentValue.NetworkMode).InterfaceIndex is uint interfaceIndex)
+            // The host-only network's interface, which the wizard leaves out of its route clash check.
+            if (runtime.GetNetwork(Dalvitec.OPC.Configuration.NetworkMode.HOST_ONLY).InterfaceIndex is uint interfaceIndex)
             {
                 response.ExistingNetworkInterfaceIndex = interfaceIndex;
             }
