@@ -64,7 +64,7 @@ public class SystemSetupServiceTests : IClassFixture<ServiceFixture>
 
         Assert.Equal(Dalvitec.OPC.GRPC.ExecutionStatus.RolledBack, WaitForEnd(client));
         Assert.Contains(messages, m => m.Message == "Configuring VM network" && (m.CurrentTask, m.TotalTasks) == (3, 5));
-        Assert.Contains(messages, m => m.Message == "Re-starting VM");
+        Assert.Contains(messages, m => m.Message == "Re-starting VM" && m.IsReverting);
         Assert.Equal("MachineState_Running", fixture.MachineState);
     }
 

@@ -412,7 +412,7 @@ public class SystemSetupThread : ISystemSetupThread
         // Step numbers are 1-based: with 5 tasks and 2 completed it reports step 3 of 5; the
         // action running is already in the completed list, so the count is its step. The
         // percentage is rounded to 2 places, so 37.456 becomes 37.46. The cast to decimal throws
-        // OverflowException for NaN or infinity.
-        reportProgressHandler?.Invoke(new ProgressUpdate(totalTasks, completedActions.Count, message, (float)Math.Round((decimal)percentage, 2), false));
+        // OverflowException for NaN or infinity. Progress reported while rolling back says so.
+        reportProgressHandler?.Invoke(new ProgressUpdate(totalTasks, completedActions.Count, message, (float)Math.Round((decimal)percentage, 2), executionStatus == ExecutionStatus.ROLLING_BACK));
     }
 }
