@@ -126,6 +126,7 @@ namespace Dalvitec.OPC.RestClient
                 {
                     Thread.Sleep(1000);
                     status = this.Status;
+                    OnImportProgress($"Import status: {status}");
 
                     if (status == "success")
                     {

@@ -63,11 +63,14 @@ public class RestClientTests
         var import = client.ImportInstance(importId, instanceId, file);
         var progress = new List<double>();
         import.UploadProgress += progress.Add;
+        var messages = new List<string>();
+        import.ImportProgress += messages.Add;
 
         Assert.True(import.Start());
 
         Assert.Equal(new double[] { 25, 50, 75, 100 }, progress);
         Assert.Equal("success", import.Status);
+        Assert.Equal("Import status: success", messages.Last());
         Assert.Contains(instanceId, client.GetInstances().Instances.Keys);
         Assert.Equal(new FileInfo(file).Length, controller.State.Uploads.Values.Single(u => u.ImportId == importId).Offset);
     }
