@@ -24,14 +24,6 @@ public class ControllerFixture : IAsyncLifetime
     {
         App = ApplianceControllerServer.Build(new[] { $"--Key={Key}", "--Instances=helpdesk" });
         await App.StartAsync();
-
-        // The REST client gives its status calls 500 ms; the first TLS handshake and the endpoints'
-        // first runs can take longer on a busy machine, so they are warmed up here.
-        using var warmUp = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        warmUp.DefaultRequestHeaders.Add("Authorization", $"Bearer {Key}");
-        foreach (var path in new[] { "status", "combined-status" })
-            await warmUp.GetAsync($"https://127.0.0.1:29443/api/controller/{path}");
-        await warmUp.GetAsync("https://127.0.0.1:29443/api/instance");
     }
 
     public async Task DisposeAsync() => await App.DisposeAsync();

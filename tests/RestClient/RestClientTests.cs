@@ -44,6 +44,9 @@ public class RestClientTests
     [Fact]
     public async Task CombinedStatusReadsStatusProblemsAndInstances()
     {
+        // As LaunchAppliance does, the controller is first awaited with the ready check's 5 s;
+        // a first TLS connection here can outlast the 500 ms that status calls allow.
+        Assert.True(client.GetReadyStatus());
         var status = await client.GetCombinedStatus();
 
         Assert.Equal("ok", status.Status);
