@@ -44,6 +44,9 @@ public class StatusCheckerTests
         checker.Broadcast += statuses.Add;
         ApplianceStatus Next() => statuses.TryTake(out var status, TimeSpan.FromSeconds(10)) ? status : null!;
         checker.SubscriberAdded();
+        // As LaunchAppliance does, the controller is first awaited with the ready check's 5 s;
+        // a first TLS connection here can outlast the 500 ms that status calls allow.
+        Assert.True(new Dalvitec.OPC.RestClient.Client("127.0.0.1", ControllerFixture.Key).GetReadyStatus());
         _ = checker.RunAsync();
 
         try

@@ -93,11 +93,14 @@ internal class RecordingAction : IAction
     public bool FailApply { get; init; }
     public bool FailRevert { get; init; }
     public bool RequestReboot { get; init; }
+    public bool WaitForCancel { get; init; }
     public bool ConvergeApplies(SetupContext context) => true;
 
     public void Apply(SetupContext context, ISystemSetupRunner.ProgressChangeHandler progress, CancellationTokenSource cts)
     {
         log.Add("apply " + Name);
+        progress(Name);
+        if (WaitForCancel) cts.Token.WaitHandle.WaitOne(TimeSpan.FromSeconds(10));
         if (RequestReboot) context.SaveStateAndFlagForReboot();
         if (FailApply) throw new InvalidOperationException(Name);
     }
@@ -156,24 +159,34 @@ public class SystemSetupRuleTests
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
     private readonly List<string> log = new();
     private readonly List<DomainExecutionStatus> statuses = new();
+    private readonly List<ProgressUpdate> progress = new();
 
     private ObjectFileWriter<OptionsRoot> ConfigurationWriter => new(Path.Combine(folder, "configuration.xml"));
     private ObjectFileWriter<SetupState> StateWriter => new(Path.Combine(folder, "state.xml"));
     private static ProductScanner Scanner => new(new RegistryAccessor(), new FakePowerShell());
 
-    private DomainExecutionStatus Run(params IAction[] actions)
+    private DomainExecutionStatus Run(params IAction[] actions) => Run(DomainConfigurationType.FULL_INSTALL, new(), actions);
+
+    /// <summary>
+    /// Runs the actions on a setup thread, resumed after the completed ones where any are given;
+    /// whileRunning is called once the thread has started.
+    /// </summary>
+    private DomainExecutionStatus Run(DomainConfigurationType type, List<IAction> completed, IAction[] actions, Action<ISystemSetupThread>? whileRunning = null)
     {
-        var context = new SetupContext(new ConvergeRequest { ApplianceName = "Dalvitec" },
+        var context = new SetupContext(new ConvergeRequest { ConfigurationType = type, ApplianceName = "Dalvitec" },
             new TestRuntime { RuntimeType = ApplianceRuntimeType.VIRTUALBOX }, Scanner);
-        var thread = new SystemSetupThreadFactory(new IdleStatusChecker(), ConfigurationWriter, StateWriter)
-            .Create(actions.ToList(), context, statuses.Add, _ => { });
+        var factory = new SystemSetupThreadFactory(new IdleStatusChecker(), ConfigurationWriter, StateWriter);
+        var thread = completed.Count == 0
+            ? factory.Create(actions.ToList(), context, statuses.Add, progress.Add)
+            : factory.Create(actions.ToList(), completed, context, statuses.Add, progress.Add);
         thread.Start();
+        whileRunning?.Invoke(thread);
         while (thread.IsAlive) Thread.Sleep(10);
         return thread.ExecutionStatus;
     }
 
-    private RecordingAction Action(string name, bool failApply = false, bool failRevert = false, bool reboot = false) =>
-        new(name, 0, log) { FailApply = failApply, FailRevert = failRevert, RequestReboot = reboot };
+    private RecordingAction Action(string name, bool failApply = false, bool failRevert = false, bool reboot = false, bool waitForCancel = false) =>
+        new(name, 0, log) { FailApply = failApply, FailRevert = failRevert, RequestReboot = reboot, WaitForCancel = waitForCancel };
 
     [Fact]
     public void ThreadAppliesInOrderAndSavesTheConfiguration()
@@ -183,18 +196,45 @@ public class SystemSetupRuleTests
         Assert.Equal(new[] { "apply a", "apply b" }, log);
         Assert.Equal(new[] { DomainExecutionStatus.APPLYING, DomainExecutionStatus.COMPLETED }, statuses);
         Assert.Equal("Dalvitec", ConfigurationWriter.Read().Appliance.Name);
+
+        // A reconfigure keeps the configured appliance's name and VM path.
+        var configured = ConfigurationWriter.Read();
+        configured.Appliance.Name = "Dalvitec Legacy";
+        configured.Appliance.VMPath = "legacy.vbox";
+        ConfigurationWriter.Write(configured);
+        Assert.Equal(DomainExecutionStatus.COMPLETED, Run(DomainConfigurationType.RECONFIGURE_ONLY, new(), new IAction[] { Action("c") }));
+        var saved = ConfigurationWriter.Read().Appliance;
+        Assert.Equal(("Dalvitec Legacy", "legacy.vbox"), (saved.Name, saved.VMPath));
     }
 
     [Fact]
-    public void ThreadStopsAtARebootRequestAndWritesTheState()
+    public void ThreadStopsAtARebootRequestWritesTheStateAndResumesCountingTheEarlierSteps()
     {
-        Assert.Equal(DomainExecutionStatus.PENDING_REBOOT, Run(Action("a", reboot: true), Action("b")));
+        var a = Action("a", reboot: true);
+        Assert.Equal(DomainExecutionStatus.PENDING_REBOOT, Run(a, Action("b")));
 
         Assert.Equal(new[] { "apply a" }, log);
         var state = StateWriter.Read();
         Assert.Equal(new[] { typeof(RecordingAction).FullName }, state.PendingActions);
         Assert.Equal(new[] { typeof(RecordingAction).FullName }, state.CompletedActions);
         Assert.Equal("Dalvitec", state.ConvergeRequest.ApplianceName);
+
+        Assert.Equal(DomainExecutionStatus.COMPLETED, Run(DomainConfigurationType.FULL_INSTALL, new() { a }, new IAction[] { Action("b") }));
+        Assert.Equal((2, 2), (progress[^1].CurrentTask, progress[^1].TotalTasks));
+    }
+
+    [Fact]
+    public void ThreadRollsBackACancelThatArrivesDuringTheLastAction()
+    {
+        var status = Run(DomainConfigurationType.RECONFIGURE_ONLY, new(), new IAction[] { Action("a"), Action("b", waitForCancel: true) }, thread =>
+        {
+            while (!log.Contains("apply b")) Thread.Sleep(10);
+            thread.Cancel();
+        });
+
+        Assert.Equal(DomainExecutionStatus.ROLLED_BACK, status);
+        Assert.Equal(new[] { "apply a", "apply b", "revert b", "revert a" }, log);
+        Assert.False(File.Exists(ConfigurationWriter.ObjectSavePath));
     }
 
     [Fact]

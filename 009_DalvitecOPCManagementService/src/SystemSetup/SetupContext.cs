@@ -49,19 +49,20 @@ public class SetupContext
     }
 
     /// <summary>
-    /// The configuration that a completed setup saves.
+    /// The configuration that a completed setup saves. The configured appliance, where given,
+    /// keeps its name, and its paths where this run made none.
     /// </summary>
-    public OptionsRoot ToOptionsRoot()
+    public OptionsRoot ToOptionsRoot(ApplianceOptions? configured = null)
     {
         return new OptionsRoot(
             new ApplicationOptions { InitialSetupCompleted = true },
             new ApplianceOptions
             {
                 RuntimeType = ApplianceRuntime.RuntimeType,
-                Name = ConvergeRequest.ApplianceName,
+                Name = configured?.Name ?? ConvergeRequest.ApplianceName,
                 Secret = ConvergeRequest.ApplianceAPISecret,
-                VMPath = ConvergeRequest.ApplianceImportPath ?? string.Empty,
-                UserDataPath = ConvergeRequest.UserDataPath ?? string.Empty,
+                VMPath = ConvergeRequest.ApplianceImportPath ?? configured?.VMPath ?? string.Empty,
+                UserDataPath = ConvergeRequest.UserDataPath ?? configured?.UserDataPath ?? string.Empty,
             },
             new NetworkOptions
             {

@@ -112,7 +112,7 @@ public class SystemSetupThread : ISystemSetupThread
         this.reportProgressHandler = reportProgressHandler;
 
         // Fixed at construction so progress totals stay the same as actions move from pending to
-        // completed. On a resumed run it counts only the actions still pending.
+        // completed. A resumed run adds the actions completed before the reboot.
         totalTasks = this.pendingActions.Count;
     }
 
@@ -149,6 +149,7 @@ public class SystemSetupThread : ISystemSetupThread
         // Replaces the empty list set by the chained constructor, so a resumed run can still
         // revert actions applied before the reboot.
         this.completedActions = completedActions;
+        totalTasks += completedActions.Count;
     }
 
     /// <summary>
@@ -240,7 +241,9 @@ public class SystemSetupThread : ISystemSetupThread
                 // The configuration is written only once every action has been applied. If the
                 // write throws, the catch below reverts all of the applied actions.
                 case ExecutionStatus.COMPLETED:
-                    OptionsRoot options = context.ToOptionsRoot();
+                    // A reconfigure keeps the appliance that is configured.
+                    OptionsRoot options = context.ToOptionsRoot(
+                        context.ConvergeRequest.ConfigurationType == ConfigurationType.RECONFIGURE_ONLY ? configurationWriter.Read().Appliance : null);
                     configurationWriter.Write(options);
                     Log.Debug("System setup completed successfully.");
                     break;
@@ -300,8 +303,8 @@ public class SystemSetupThread : ISystemSetupThread
 
             while (pendingActions.Count > 0)
             {
-                // Cancellation is checked only between actions. An action already running stops
-                // only if it watches the token.
+                // Cancellation is checked before each action and after the last. An action
+                // already running stops only if it watches the token.
                 if (cancellationRequested)
                 {
                     throw new RollbackException();
@@ -322,6 +325,11 @@ public class SystemSetupThread : ISystemSetupThread
                 {
                     return ExecutionStatus.PENDING_REBOOT;
                 }
+            }
+
+            if (cancellationRequested)
+            {
+                throw new RollbackException();
             }
         }
         finally
