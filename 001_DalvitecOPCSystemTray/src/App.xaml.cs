@@ -96,8 +96,8 @@ namespace Dalvitec.OPC.SystemTray {
         public void Receive(SaveSettingsClosed message) {
 
             // Restart the app
-            Debug.Assert(Assembly.GetExecutingAssembly().Location != null, "Assembly.GetExecutingAssembly().Location != null");
-            Process.Start(Assembly.GetExecutingAssembly().Location, string.Join(' ', Environment.GetCommandLineArgs()));
+            Debug.Assert(Environment.ProcessPath != null, "Environment.ProcessPath != null");
+            Process.Start(Environment.ProcessPath, string.Join(' ', Environment.GetCommandLineArgs()));
             Application.Current.Shutdown();
         }
 

@@ -123,11 +123,21 @@ public class ManagementServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
-    public void GenerateSessionUrlReturnsTheControllersSessionUrl()
+    public void GenerateSessionUrlReturnsTheControllersSessionUrlOrNoneWhenTheMachineIsOff()
     {
         var url = new Uri(Control.GenerateSessionUrl(new GenerateSessionUrlRequest()).SessionURL);
 
         Assert.Equal("https://127.0.0.1:29443/login", url.GetLeftPart(UriPartial.Path));
         Assert.Contains("skip-first-run=1", url.Query);
+
+        Control.ShutdownAppliance(new ShutdownApplianceRequest());
+        try
+        {
+            Assert.Equal(string.Empty, Control.GenerateSessionUrl(new GenerateSessionUrlRequest()).SessionURL);
+        }
+        finally
+        {
+            Control.StartAppliance(new StartApplianceRequest());
+        }
     }
 }

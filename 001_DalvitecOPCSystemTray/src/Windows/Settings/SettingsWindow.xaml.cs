@@ -11,9 +11,10 @@ public partial class SettingsWindow : Window
     {
         InitializeComponent();
 
-        DataContext = viewModel;
-
-        // Activating the view model loads the configuration from the service.
+        // Activating the view model loads the configuration from the service; it is loaded
+        // before the bindings first read the view model, which raises no change for it.
         viewModel.IsActive = true;
+
+        DataContext = viewModel;
     }
 }

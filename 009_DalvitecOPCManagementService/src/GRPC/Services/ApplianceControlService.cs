@@ -68,8 +68,13 @@ public class ApplianceControlService : Dalvitec.OPC.GRPC.ApplianceControl.Applia
 
     public override Task<GenerateSessionUrlResponse> GenerateSessionUrl(GenerateSessionUrlRequest request, ServerCallContext context)
     {
-        var ipAddress = Machine.IPAddress
-            ?? throw new RpcException(new Status(StatusCode.Unavailable, "The appliance has no IP address yet"));
+        // Empty without a runtime, a machine or its address: the callers open only a URL they get.
+        var ipAddress = applianceRuntimeFactory.Runtime?.DefaultMachine?.IPAddress;
+        if (string.IsNullOrEmpty(ipAddress))
+        {
+            return Task.FromResult(new GenerateSessionUrlResponse());
+        }
+
         var client = clientFactory.Create(ipAddress, applianceOptions.CurrentValue.Secret);
         return Task.FromResult(new GenerateSessionUrlResponse { SessionURL = client.GenerateSessionUrl() });
     }
