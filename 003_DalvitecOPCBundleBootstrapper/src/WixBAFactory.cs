@@ -1,6 +1,8 @@
 using System;
 using WixToolset.Mba.Core;
 
+[assembly: BootstrapperApplicationFactory(typeof(Dalvitec.OPC.Bundle.Bootstrapper.WixBAFactory))]
+
 namespace Dalvitec.OPC.Bundle.Bootstrapper
 {
     public class WixBAFactory : BaseBootstrapperApplicationFactory

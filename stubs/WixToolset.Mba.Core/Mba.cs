@@ -59,6 +59,19 @@ public abstract class BaseBootstrapperApplicationFactory
     protected abstract IBootstrapperApplication Create(IEngine engine, IBootstrapperCommand bootstrapperCommand);
 }
 
+/// <summary>
+/// Names the factory in the bootstrapper application's assembly; the engine's .NET host finds the
+/// factory only through it.
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class BootstrapperApplicationFactoryAttribute : Attribute
+{
+    public BootstrapperApplicationFactoryAttribute(Type bootstrapperApplicationFactoryType) =>
+        BootstrapperApplicationFactoryType = bootstrapperApplicationFactoryType;
+
+    public Type BootstrapperApplicationFactoryType { get; }
+}
+
 public class ResultEventArgs : EventArgs
 {
     public Result Result { get; set; }

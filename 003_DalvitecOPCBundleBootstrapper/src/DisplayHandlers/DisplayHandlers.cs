@@ -77,6 +77,12 @@ public class FullDisplayHandler
 
     private void OnDetectRelatedBundle(object? sender, DetectRelatedBundleEventArgs e)
     {
+        if (e.RelationType == RelationType.Upgrade)
+        {
+            // An upgrade from 1.x imports the legacy configuration, as the silent install does.
+            bootstrapper.Engine.SetVariableNumeric("ImportLegacyConfiguration", Version.Parse(e.Version).Major == 1 ? 1 : 0);
+        }
+
         if (e.RelationType == RelationType.Upgrade && installDetectionResult.UpgradeState == UpgradeState.Nether)
         {
             var comparison = bootstrapper.Engine.CompareVersions(bootstrapper.Engine.GetVariableVersion(BurnBundleVersionVariable), e.Version);
@@ -90,6 +96,8 @@ public class FullDisplayHandler
         window.StartPage = IsRefused() ? typeof(FailedPage) : typeof(ProgressPage);
         window.CancellationPage = typeof(CancelledPage);
         window.FailurePage = typeof(FailedPage);
+        // Closing the wizard ends the dispatcher, so that Handle tells the engine to quit.
+        window.Closed += (_, _) => dispatcher.InvokeShutdown();
         window.Show();
     }
 

@@ -36,22 +36,22 @@ public abstract class WizardPage : Page, IWizardPage
     public void Cancel() => ViewModel.Cancel();
 }
 
-public class ProgressPage : WizardPage
+public partial class ProgressPage : WizardPage
 {
-    public ProgressPage(ProgressViewModel viewModel) : base(viewModel) { }
+    public ProgressPage(ProgressViewModel viewModel) : base(viewModel) => InitializeComponent();
 }
 
-public class FinishedPage : WizardPage
+public partial class FinishedPage : WizardPage
 {
-    public FinishedPage(FinishedViewModel viewModel) : base(viewModel) { }
+    public FinishedPage(FinishedViewModel viewModel) : base(viewModel) => InitializeComponent();
 }
 
-public class FailedPage : WizardPage
+public partial class FailedPage : WizardPage
 {
-    public FailedPage(FailedViewModel viewModel) : base(viewModel) { }
+    public FailedPage(FailedViewModel viewModel) : base(viewModel) => InitializeComponent();
 }
 
-public class CancelledPage : WizardPage
+public partial class CancelledPage : WizardPage
 {
-    public CancelledPage(CancelledViewModel viewModel) : base(viewModel) { }
+    public CancelledPage(CancelledViewModel viewModel) : base(viewModel) => InitializeComponent();
 }
