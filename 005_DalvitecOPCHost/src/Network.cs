@@ -11,7 +11,7 @@ namespace Dalvitec.OPC.Host
   {
     public static string DefaultRouteIPAddress(IPowerShell powershell)
     {
-      var defaultRoute = powershell.Execute<List<NetRoute>>("Get-NetRoute | Where-Object { $_.DestinationPrefix -eq '0.0.0.0/0' }", false).Single();
+      var defaultRoute = powershell.Execute<List<NetRoute>>("Get-NetRoute | Where-Object { $_.DestinationPrefix -eq '0.0.0.0/0' } | Sort-Object { $_.RouteMetric + $_.InterfaceMetric }", false).First();
       var ipAddresses = powershell.Execute<List<AdapterIPAddress>>($"Get-NetIPAddress -InterfaceIndex {defaultRoute.InterfaceIndex}", false);
       // List.Sort is not stable, so only the IPv4-before-other ordering holds; order within a
       // family is not kept.

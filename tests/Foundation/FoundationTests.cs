@@ -120,6 +120,10 @@ public class ISOFileBuilderTests
         builder.Add("meta-data", "instance-id: test");
         Assert.Throws<IOException>(() => builder.Add("../outside", "x"));
         Assert.Throws<IOException>(() => builder.Add("/tmp/outside", "x"));
+        var marker = Guid.NewGuid().ToString();
+        builder.Add(marker, "x");
+        var root = Directory.GetDirectories(Path.GetTempPath()).Single(dir => File.Exists(Path.Combine(dir, marker)));
+        Assert.Throws<IOException>(() => builder.Add($"../{Path.GetFileName(root)}x/outside", "x"));
     }
 }
 
@@ -129,7 +133,8 @@ public class NetworkTests
     public void DefaultRouteIPAddressPrefersTheIPv4Address()
     {
         var powerShell = new FakePowerShell();
-        powerShell.Answers["Get-NetRoute"] = "[{\"DestinationPrefix\":\"0.0.0.0/0\",\"NextHop\":\"192.0.2.1\",\"InterfaceIndex\":7}]";
+        powerShell.Answers["Get-NetRoute"] = "[{\"DestinationPrefix\":\"0.0.0.0/0\",\"NextHop\":\"192.0.2.1\",\"InterfaceIndex\":7}," +
+            "{\"DestinationPrefix\":\"0.0.0.0/0\",\"NextHop\":\"198.51.100.1\",\"InterfaceIndex\":9}]";
         powerShell.Answers["Get-NetIPAddress -InterfaceIndex 7"] =
             "[{\"IPAddress\":\"fe80::1\",\"AddressFamily\":\"IPv6\"},{\"IPAddress\":\"192.0.2.20\",\"AddressFamily\":2}]";
 

@@ -37,8 +37,9 @@ public partial class ISOFileBuilder : IDisposable
 		var filePathDir =
 			Path.GetDirectoryName(fullFilePath);
 		// Path.Combine returns relativeFilePath unchanged when it is rooted, and GetFullPath
-		// resolves "..", so either way a path outside the root fails this prefix test.
-		if (filePathDir == null || !filePathDir.StartsWith(this.isoBuildRootPath, StringComparison.OrdinalIgnoreCase))
+		// resolves "..", so either way a path outside the root fails this prefix test. The separator
+		// keeps a sibling folder whose name starts with the root's name out too.
+		if (filePathDir == null || !(filePathDir + Path.DirectorySeparatorChar).StartsWith(this.isoBuildRootPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
 		{
 			throw new IOException("Files saves to path outside ISO root.");
 		}
@@ -68,7 +69,7 @@ public partial class ISOFileBuilder : IDisposable
 		{
 			throw new IOException("Failed to create ISO image");
 		}
-		using (FileStream fileWritetream = File.OpenWrite(isoPath))
+		using (FileStream fileWritetream = File.Create(isoPath))
 		{
 			int readBytes = 0;
 			int totalBytes = 0;
@@ -83,5 +84,8 @@ public partial class ISOFileBuilder : IDisposable
 			fileWritetream.Flush();
 			fileWritetream.Close();
 		}
+		Marshal.ReleaseComObject(istreamIso);
+		Marshal.ReleaseComObject(result);
+		Marshal.ReleaseComObject(image);
 	}
 }
