@@ -98,7 +98,10 @@ namespace Dalvitec.OPC.RestClient
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Failed to generate OPC import id.");
+            }
 
             return importId;
         }
@@ -121,7 +124,10 @@ namespace Dalvitec.OPC.RestClient
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Failed to get OPC import status.");
+            }
             return status;
         }
 
@@ -146,8 +152,9 @@ namespace Dalvitec.OPC.RestClient
             {
                 task.Wait();
             }
-            catch (AggregateException) when (task.IsCanceled)
+            catch (AggregateException)
             {
+                // Canceled, timed out, refused or unreachable: the controller is not ready.
                 return false;
             }
 
@@ -210,7 +217,10 @@ namespace Dalvitec.OPC.RestClient
             {
                 Log.Debug("OPC instance lookup canceled");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Failed to get OPC instances.");
+            }
 
             return null;
         }

@@ -138,6 +138,11 @@ namespace Dalvitec.OPC.RestClient
                         throw new Exception("Import moved to failure status within time period");
                     }
                 }
+
+                if (status != "success")
+                {
+                    throw new Exception("Import did not complete within time period");
+                }
             }
             catch (Exception ex)
             {

@@ -34,6 +34,7 @@ public class RestClientTests
         try
         {
             Assert.False(new Client("127.0.0.2", ControllerFixture.Key).GetReadyStatus());
+            Assert.False(new Client("127.0.0.3", ControllerFixture.Key).GetReadyStatus());
         }
         finally
         {
@@ -76,6 +77,26 @@ public class RestClientTests
         Assert.Equal("Import status: success", messages.Last());
         Assert.Contains(instanceId, client.GetInstances().Instances.Keys);
         Assert.Equal(new FileInfo(file).Length, controller.State.Uploads.Values.Single(u => u.ImportId == importId).Offset);
+    }
+
+    [Fact]
+    public async Task ImportStillPendingAfterItsTimeoutFails()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, "backup");
+        var import = client.ImportInstance(client.GenerateImportId(), "pending-" + Guid.NewGuid().ToString("N")[..6], file);
+
+        var start = Task.Run(import.Start);
+        while (!start.IsCompleted)
+        {
+            foreach (var job in controller.State.Jobs.Keys)
+            {
+                controller.State.Jobs[job] = "pending";
+            }
+            await Task.Delay(50);
+        }
+
+        Assert.False(await start);
     }
 
     [Fact]
