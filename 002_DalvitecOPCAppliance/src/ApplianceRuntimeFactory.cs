@@ -53,10 +53,10 @@ namespace Dalvitec.OPC.Appliance
             }
 
             // On every options change the runtime is replaced, even if the type is unchanged; with
-            // Auto, Create throws inside the change callback.
+            // Auto it is null again, as at construction.
             this.applianceOptionsSubscriber = applianceOptionsMonitor.OnChange(options =>
             {
-                this.runtime = Create(options.RuntimeType);
+                this.runtime = options.RuntimeType != ApplianceRuntimeType.UNKNOWN ? Create(options.RuntimeType) : null;
             });
         }
 

@@ -65,6 +65,10 @@ public class ApplianceTests
 
         Assert.NotSame(first, Runtime);
         Assert.Equal(ApplianceMachineState.OFF, Runtime.DefaultMachine!.State);
+
+        configuration["Appliance:RuntimeType"] = "UNKNOWN";
+        configuration.Reload();
+        Assert.Null(Runtime);
     }
 
     [Fact]
@@ -90,6 +94,8 @@ public class ApplianceTests
         Assert.True(await machine.Shutdown());
         Assert.Equal(ApplianceMachineState.OFF, machine.State);
         Assert.False(await machine.Reset());
+        Assert.Equal(ApplianceMachineState.OFF, Runtime.Find(VirtualBoxHost.RegisterMachine("MachineState_Aborted"))!.State);
+        Assert.Equal(ApplianceMachineState.UNKNOWN, Runtime.Find(VirtualBoxHost.RegisterMachine("MachineState_Stuck"))!.State);
 
         machine.Delete(deleteFiles: true);
         Assert.False(Runtime.MachineExists(name));

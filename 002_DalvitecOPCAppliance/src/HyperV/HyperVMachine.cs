@@ -68,10 +68,8 @@ namespace Dalvitec.OPC.Appliance.HyperV
                 }
 
                 try {
-                    // TryParse does not throw; an unrecognised state yields the enum default
-                    // silently.
-                    Enum.TryParse(info.State, out HyperVMachineState state);
-                    return state;
+                    // Parse throws for a state name the enum lacks, and that becomes the error below.
+                    return Enum.Parse<HyperVMachineState>(info.State);
                 } catch (Exception e) {
                     throw new Exception("Unknown Hyper-V machine state: " + info.State, e);
                 }
@@ -106,7 +104,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
 
                 VMNetworkAdapter networkAdapter = powerShell.Execute<VMNetworkAdapter>(command);
 
-                if (networkAdapter.IPAddresses != null) {
+                if (networkAdapter?.IPAddresses != null) {
                     foreach (var interfaceIPAddressStr in networkAdapter.IPAddresses) {
                         System.Net.IPAddress ipAddress;
 
@@ -154,7 +152,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
             var handle = GetVMConnectionHandle();
 
             if (handle == IntPtr.Zero) {
-                Process.Start("vmconnect.exe", $"{Environment.MachineName} {machineName}");
+                Process.Start("vmconnect.exe", new[] { Environment.MachineName, machineName });
                 return;
             }
 
@@ -262,6 +260,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
                 HyperVMachineState.Reset => ApplianceMachineState.STARTING,
                 HyperVMachineState.Running => ApplianceMachineState.RUNNING,
                 HyperVMachineState.Saving => ApplianceMachineState.STOPPING,
+                HyperVMachineState.Stopping => ApplianceMachineState.STOPPING,
                 HyperVMachineState.Pausing => ApplianceMachineState.STOPPING,
                 HyperVMachineState.FastSaving => ApplianceMachineState.STOPPING,
                 _ => ApplianceMachineState.UNKNOWN,

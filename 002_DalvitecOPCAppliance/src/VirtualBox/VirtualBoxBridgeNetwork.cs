@@ -67,9 +67,8 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             Log.Information("Iterating network adapters");
             foreach (NetworkAdapter networkDevice in networkAdapters)
             {
-                // Adapters with no description also match here, and their null description then
-                // leads to the exception below.
-                if (networkDevice.InterfaceDescription?.Contains("VirtualBox") != true)
+                // Adapters with no description are passed over, like VirtualBox's own.
+                if (networkDevice.InterfaceDescription is { } description && !description.Contains("VirtualBox"))
                 {
                     Log.Information("Found network adapter that matches criteria: {0}", networkDevice.InterfaceDescription);
                     networkAdapter = networkDevice.InterfaceDescription;

@@ -128,7 +128,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                     try
                     {
                         vboxMachine.LockMachine(session, global::VirtualBox.LockType.LockType_Shared);
-                        session.Console.PowerDown();
+                        session.Console.PowerButton();
 
                         System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
 
@@ -163,7 +163,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                     try
                     {
                         vboxMachine.LockMachine(session, global::VirtualBox.LockType.LockType_Shared);
-                        session.Console.PowerButton();
+                        session.Console.PowerDown();
 
                         System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
 
@@ -365,6 +365,8 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             return state switch
             {
                 MachineState.MachineState_PoweredOff => ApplianceMachineState.OFF,
+                MachineState.MachineState_Aborted => ApplianceMachineState.OFF,
+                MachineState.MachineState_Stuck => ApplianceMachineState.UNKNOWN,
                 MachineState.MachineState_Paused => ApplianceMachineState.OFF,
                 MachineState.MachineState_Saved => ApplianceMachineState.OFF,
                 MachineState.MachineState_Starting => ApplianceMachineState.RUNNING,

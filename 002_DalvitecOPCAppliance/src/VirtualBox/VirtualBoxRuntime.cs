@@ -70,8 +70,9 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
         {
             get
             {
-                ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
-                ManagementObjectCollection.ManagementObjectEnumerator deviceCollection = Searcher.Get().GetEnumerator();
+                using ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
+                using ManagementObjectCollection devices = Searcher.Get();
+                using ManagementObjectCollection.ManagementObjectEnumerator deviceCollection = devices.GetEnumerator();
                 deviceCollection.MoveNext();
                 ManagementBaseObject device = deviceCollection.Current;
                 return (Boolean)device["SecondLevelAddressTranslationExtensions"] &&
@@ -110,7 +111,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                 return RuntimeInstallResult.COMPLETE;
             }
 
-            var loggerFactory = LoggerFactory.Create(logging =>
+            using var loggerFactory = LoggerFactory.Create(logging =>
             {
                 logging.AddSerilog(Log.Logger, dispose: false);
 
@@ -181,6 +182,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             {
                 Log.Error("C++ redistributable installer returned non-zero exit code.");
             }
+            vboxInstaller.Dispose();
 
             progressHandler.Invoke("Installing VirtualBox", -1);
 
@@ -209,6 +211,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             {
                 Log.Error("Virtualbox installer returned non-zero exit code.");
             }
+            vboxInstaller.Dispose();
 
             if (rebootRequired)
             {
