@@ -72,6 +72,14 @@ public class StatusCheckerTests
             configuration["Appliance:Name"] = VirtualBoxHost.RegisterMachine(state: "MachineState_Running");
             configuration.Reload();
             Assert.Equal(4u, Next().ProblemCount);
+
+            // A check that fails (the machine's state can't be read) is followed by the next one.
+            var machines = File.ReadAllText(VirtualBoxHost.File);
+            File.WriteAllText(VirtualBoxHost.File, "<broken");
+            Thread.Sleep(1500);
+            File.WriteAllText(VirtualBoxHost.File, machines);
+            controller.State.ProblemCount = 5;
+            Assert.Equal(5u, Next().ProblemCount);
         }
         finally
         {
@@ -116,5 +124,30 @@ public class BoundedBroadcasterChannelTests
 
         broadcaster.UnregisterChannel(late);
         Assert.Equal(2, source.Subscribers);
+
+        broadcaster.Dispose();
+        source.Send("running");
+        Assert.False(channel.Reader.TryRead(out _));
+    }
+
+    [Fact]
+    public async Task BroadcastsWhileChannelsComeAndGo()
+    {
+        var source = new Source();
+        var broadcaster = new BoundedBroadcasterChannel<string>(source);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        var sender = Task.Run(() =>
+        {
+            for (var i = 0; !stop.IsCancellationRequested; i++)
+            {
+                source.Send(i.ToString());
+            }
+        });
+
+        while (!stop.IsCancellationRequested)
+        {
+            broadcaster.UnregisterChannel(await broadcaster.CreateChannel());
+        }
+        await sender;
     }
 }

@@ -136,7 +136,7 @@ internal class TestRuntime : IApplianceRuntime
     public IApplianceMachine? DefaultMachine => null;
     public bool IsVirtualisationEnabled => true;
     public bool ShouldCleanupDecompressionPath => true;
-    public string ApplianceDownloadUrl => string.Empty;
+    public string ApplianceDownloadUrl { get; init; } = string.Empty;
     public string ApplianceImportPath => ApplianceDecompressionPath;
     public bool ApplianceRequiresDecompression => true;
     public bool MachineExists(string machineName) => false;
@@ -366,6 +366,38 @@ public class SystemSetupRuleTests
     private static IOptionsMonitor<ApplicationOptions> ApplicationOptions(string storagePath) =>
         new ServiceCollection().Configure<ApplicationOptions>(o => o.CommonAppDataStoragePath = storagePath)
             .BuildServiceProvider().GetRequiredService<IOptionsMonitor<ApplicationOptions>>();
+
+    [Fact]
+    public void DownloadSavesTheApplianceFileAndKeepsNoErrorAnswer()
+    {
+        using var listener = new System.Net.HttpListener();
+        var port = Random.Shared.Next(40000, 50000);
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                System.Net.HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+                context.Response.StatusCode = context.Request.Url!.AbsolutePath == "/appliance.ova" ? 200 : 404;
+                await context.Response.OutputStream.WriteAsync("vm"u8.ToArray());
+                context.Response.Close();
+            }
+        });
+        var action = new DownloadApplianceFile(ApplicationOptions(folder));
+        void Download(string name) => action.Apply(new SetupContext(new ConvergeRequest(), new TestRuntime
+        {
+            ApplianceDownloadUrl = $"http://127.0.0.1:{port}/{name}",
+            ApplianceLocalFilePath = name,
+        }, Scanner), (_, _) => { }, new CancellationTokenSource());
+
+        Download("appliance.ova");
+        Assert.Equal("vm", File.ReadAllText(Path.Combine(folder, "appliance.ova")));
+
+        Assert.ThrowsAny<Exception>(() => Download("missing.ova"));
+        Assert.False(File.Exists(Path.Combine(folder, "missing.ova")));
+    }
 
     [Fact]
     public void UnpackZipAndTarExtractTheArchiveToTheDecompressionPath()

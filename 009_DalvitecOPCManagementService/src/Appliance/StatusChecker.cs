@@ -223,9 +223,8 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
                 catch (Exception e)
                 {
                     Log.Error(e, $"Exception thrown during appliance status check");
-                    // Rethrowing ends the loop and faults the task, so one failed check stops all
-                    // later checks.
-                    throw;
+                    // A failed check is logged and the next one follows after the poll interval.
+                    Thread.Sleep(this.StatusCheckPollTime);
                 }
             }
         });

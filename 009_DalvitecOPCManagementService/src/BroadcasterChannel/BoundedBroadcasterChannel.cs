@@ -4,14 +4,16 @@ using System.Threading.Channels;
 namespace Dalvitec.OPC.ManagementService.BroadcasterChannel;
 
 /// <summary>
-/// Fans out each item from one broadcastable source to many single-reader channels.
+/// Fans out each item from one broadcastable source to many single-reader channels. Disposing it
+/// (the container does, at the end of a call's scope) detaches it from the source.
 /// </summary>
-public class BoundedBroadcasterChannel<T> : IBroadcasterChannel<T>
+public class BoundedBroadcasterChannel<T> : IBroadcasterChannel<T>, IDisposable
 {
     private readonly IBroadcastable<T> broadcastable;
     /// <summary>
     /// Keyed by channel hash code. Weak references let an abandoned channel be collected; it is
-    /// then removed on the next broadcast.
+    /// then removed on the next broadcast. The source broadcasts on its own thread, so every use
+    /// locks the dictionary.
     /// </summary>
     private readonly Dictionary<int, WeakReference<Channel<T>>> subscribers =
         new Dictionary<int, WeakReference<Channel<T>>>();
@@ -45,17 +47,28 @@ public class BoundedBroadcasterChannel<T> : IBroadcasterChannel<T>
         {
             await channel.Writer.WriteAsync(item);
         }
-        subscribers.Add(channel.GetHashCode(), new WeakReference<Channel<T>>(channel));
+        lock (subscribers)
+        {
+            subscribers.Add(channel.GetHashCode(), new WeakReference<Channel<T>>(channel));
+        }
         return channel;
     }
 
     public void UnregisterChannel(Channel<T> channel)
     {
-        subscribers.Remove(channel.GetHashCode());
+        lock (subscribers)
+        {
+            subscribers.Remove(channel.GetHashCode());
+        }
         broadcastable.SubscriberRemoved();
     }
 
-    private async void OnBroadcast(T? item)
+    public void Dispose()
+    {
+        this.broadcastable.Broadcast -= OnBroadcast;
+    }
+
+    private void OnBroadcast(T? item)
     {
         // Null items are ignored. An item equal to the last broadcast is also ignored, so
         // subscribers never receive the same state twice in a row.
@@ -65,16 +78,20 @@ public class BoundedBroadcasterChannel<T> : IBroadcasterChannel<T>
         }
         lastBroadcastItem = item;
 
-        foreach (var s in subscribers)
+        lock (subscribers)
         {
-            s.Value.TryGetTarget(out var channel);
-            if (channel is null)
+            foreach (var s in subscribers)
             {
-                subscribers.Remove(s.Key);
-                broadcastable.SubscriberRemoved();
-                continue;
+                s.Value.TryGetTarget(out var channel);
+                if (channel is null)
+                {
+                    subscribers.Remove(s.Key);
+                    broadcastable.SubscriberRemoved();
+                    continue;
+                }
+                // A write to a bounded channel that drops its oldest item always succeeds at once.
+                channel.Writer.TryWrite(item);
             }
-            await channel.Writer.WriteAsync(item);
         }
     }
 }

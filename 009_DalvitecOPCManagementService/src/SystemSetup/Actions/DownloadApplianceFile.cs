@@ -75,6 +75,8 @@ public class DownloadApplianceFile : BaseAction
                 {
                     using (HttpResponseMessage response = await client.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token))
                     {
+                        // An error answer is no appliance file; it fails the step and nothing is kept.
+                        response.EnsureSuccessStatusCode();
                         using (Stream remoteStream = await response.Content.ReadAsStreamAsync())
                         {
                             float totalBytesRead = 0;
