@@ -33,6 +33,7 @@ internal class CleanupCommand : Command
             context.Console.WriteLine("Removing files");
 
             var commonAppDataPath = Program.AppDataPath;
+            var failures = 0;
 
             foreach (var cleanPath in pathsToClean)
             {
@@ -62,15 +63,16 @@ internal class CleanupCommand : Command
                 }
                 catch (Exception e)
                 {
-                    // A failure is reported and the loop continues. The summary line and exit code
-                    // 0 follow regardless.
+                    // A failure is reported and the loop continues; the summary line and exit code
+                    // then tell of it.
                     context.Console.WriteLine($"Failed to delete file or directory path {actualCleanPath}: {e.Message}");
+                    failures++;
                 }
             }
 
-            context.Console.WriteLine(" - All files removed");
+            context.Console.WriteLine(failures == 0 ? " - All files removed" : $" - {failures} paths could not be removed");
 
-            return Task.FromResult(0);
+            return Task.FromResult(failures == 0 ? 0 : 1);
         }
     }
 }
