@@ -14,6 +14,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
@@ -65,14 +66,12 @@ namespace Dalvitec.OPC.SystemTray {
             string exePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => {
-                return true;
-            };
+            handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
             handler.ClientCertificates.Add(new X509Certificate2(exePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
-            var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
+            using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
 
             var client = new ConfigurationClient(channel);
 
@@ -95,9 +94,11 @@ namespace Dalvitec.OPC.SystemTray {
 
         public void Receive(SaveSettingsClosed message) {
 
-            // Restart the app
+            // Restart the app; the new copy must find the per session mutex free, and gets the
+            // arguments without the program path.
             Debug.Assert(Environment.ProcessPath != null, "Environment.ProcessPath != null");
-            Process.Start(Environment.ProcessPath, string.Join(' ', Environment.GetCommandLineArgs()));
+            this.perSessionExecMutex?.Dispose();
+            Process.Start(Environment.ProcessPath, Environment.GetCommandLineArgs().Skip(1));
             Application.Current.Shutdown();
         }
 
@@ -120,14 +121,12 @@ namespace Dalvitec.OPC.SystemTray {
             string exePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => {
-                return true;
-            };
+            handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
             handler.ClientCertificates.Add(new X509Certificate2(exePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
-            var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
+            using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
 
             var client = new ConfigurationClient(channel);
 
@@ -184,14 +183,12 @@ namespace Dalvitec.OPC.SystemTray {
             string exePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
-            handler.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => {
-                return true;
-            };
+            handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
             handler.ClientCertificates.Add(new X509Certificate2(exePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
-            var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
+            using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
 
             var client = new ApplianceControlClient(channel);
 
@@ -233,7 +230,7 @@ namespace Dalvitec.OPC.SystemTray {
             foreach (var process in Process.GetProcesses()) {
                 try {
                     if (process.MainModule is not null) {
-                        if (process.MainModule.FileName == Process.GetCurrentProcess().MainModule.FileName) {
+                        if (process.Id != Environment.ProcessId && process.MainModule.FileName == Process.GetCurrentProcess().MainModule.FileName) {
                             process.Kill();
                         }
                     }

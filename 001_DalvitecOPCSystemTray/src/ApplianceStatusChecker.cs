@@ -53,20 +53,17 @@ namespace Dalvitec.OPC.SystemTray
             this.cts = new CancellationTokenSource();
         }
 
-        private async void OnDoWork(object? sender, DoWorkEventArgs e)
+        private void OnDoWork(object? sender, DoWorkEventArgs e)
         {
             var clientCertFileName = Path.Combine(App.Current.AppDataPath, "client.pfx");
 
             var httpHandler = new HttpClientHandler();
             httpHandler.ServerCertificateCustomValidationCallback =
-                (HttpRequestMessage message, X509Certificate2? cert, X509Chain? chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) =>
-                {
-                    return true;
-                };
+                ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
 
             httpHandler.ClientCertificates.Add(new X509Certificate2(clientCertFileName));
 
-            var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions
+            using var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions
             {
                 HttpHandler = httpHandler
             });
@@ -77,28 +74,40 @@ namespace Dalvitec.OPC.SystemTray
 
             var request = new ApplianceStatusRequest();
 
-            var serverStreamingCall = client.StreamApplianceStatus(request, cancellationToken: token);
-
-            token.ThrowIfCancellationRequested();
-            serverStreamingCall.ResponseStream.ReadAllAsync(token);
-            token.ThrowIfCancellationRequested();
-
-            try
+            // The worker runs until Stop: a stream that ends or fails reports the state unknown and
+            // opens again after a pause.
+            while (!token.IsCancellationRequested)
             {
-                await foreach (var response in serverStreamingCall.ResponseStream.ReadAllAsync(token))
+                using var serverStreamingCall = client.StreamApplianceStatus(request, cancellationToken: token);
+
+                token.ThrowIfCancellationRequested();
+                serverStreamingCall.ResponseStream.ReadAllAsync(token);
+                token.ThrowIfCancellationRequested();
+
+                try
                 {
-                    var instances = new List<Instance>();
-                    foreach (var instance in response.Instances)
+                    while (serverStreamingCall.ResponseStream.MoveNext(token).GetAwaiter().GetResult())
                     {
-                        instances.Add(new Instance(instance.Name, instance.HelpCentreUrl, instance.AgentAppUrl));
-                    }
+                        var response = serverStreamingCall.ResponseStream.Current;
+                        var instances = new List<Instance>();
+                        foreach (var instance in response.Instances)
+                        {
+                            instances.Add(new Instance(instance.Name, instance.HelpCentreUrl, instance.AgentAppUrl));
+                        }
 
-                    ApplianceStateChanged?.Invoke(new ApplianceStatus(response.ApplianceMachineState, response.OPCState, response.ProblemCount, instances));
+                        ApplianceStateChanged?.Invoke(new ApplianceStatus(response.ApplianceMachineState, response.OPCState, response.ProblemCount, instances));
+                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                Debug.WriteLine("Exception occured reading the stream: " + ex.ToString());
+                catch (Exception ex)
+                {
+                    Debug.WriteLine("Exception occured reading the stream: " + ex.ToString());
+                }
+
+                if (!token.IsCancellationRequested)
+                {
+                    ApplianceStateChanged?.Invoke(new ApplianceStatus(ApplianceMachineState.Unknown, OPCState.Unknown, 0, new List<Instance>()));
+                    token.WaitHandle.WaitOne(TimeSpan.FromSeconds(5));
+                }
             }
         }
     }

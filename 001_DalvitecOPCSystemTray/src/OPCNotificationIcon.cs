@@ -2,6 +2,7 @@ using Dalvitec.OPC.Appliance;
 using Dalvitec.OPC.GRPC;
 using Dalvitec.OPC.SystemTray.Resources;
 using Dalvitec.OPC.SystemTray.Windows.Settings;
+using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -47,7 +48,7 @@ namespace Dalvitec.OPC.SystemTray
 
         private IEnumerable<Instance>?         currentInstanceList       = null;
         private int                            previousInstanceCount     = 0;
-        private bool                           contextMenuUpdateRequired = false;
+        private volatile bool                  contextMenuUpdateRequired = false;
 
 
         private ApplianceMachineState?         lastKnownMachineState     = null;
@@ -243,6 +244,11 @@ namespace Dalvitec.OPC.SystemTray
         {
             if (contextMenuUpdateRequired)
             {
+                // The flag is cleared before the list is read, so a status that arrives meanwhile
+                // marks the menu for the next opening.
+                contextMenuUpdateRequired = false;
+                var currentInstanceList = this.currentInstanceList;
+
                 // Remove previous instance menu list
 
                 for (int index = 1; index <= previousInstanceCount; index++)
@@ -278,7 +284,6 @@ namespace Dalvitec.OPC.SystemTray
                 separator2.Visible = currentInstanceCount > 0;
 
                 previousInstanceCount     = currentInstanceCount;
-                contextMenuUpdateRequired = false;
             }
         }
 
@@ -287,7 +292,7 @@ namespace Dalvitec.OPC.SystemTray
             string   pfxFilename    = Path.Combine(App.Current.AppDataPath, "client.pfx");
             var      httpHandler    = new HttpClientHandler()
             {
-                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+                ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"))
             };
 
             httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
@@ -297,9 +302,18 @@ namespace Dalvitec.OPC.SystemTray
                 HttpHandler = httpHandler
             };
 
-            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            using var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
             var client      = new ApplianceControlClient(channel);
-            var reply       = client.GenerateSessionUrl(new GRPC.GenerateSessionUrlRequest());
+            GRPC.GenerateSessionUrlResponse reply;
+            try
+            {
+                reply       = client.GenerateSessionUrl(new GRPC.GenerateSessionUrlRequest());
+            }
+            catch (RpcException ex)
+            {
+                Log.Error(ex, "The management service could not generate a session URL.");
+                return;
+            }
             var sessionUrl  = reply.SessionURL;
 
             if (!string.IsNullOrEmpty(sessionUrl))
@@ -369,7 +383,7 @@ namespace Dalvitec.OPC.SystemTray
             string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
             var      httpHandler   = new HttpClientHandler()
             {
-                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+                ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"))
             };
 
             httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
@@ -378,10 +392,17 @@ namespace Dalvitec.OPC.SystemTray
             {
                 HttpHandler = httpHandler
             };
-            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            using var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
             var client      = new ApplianceControlClient(channel);
 
-            client.StartAppliance(new StartApplianceRequest());
+            try
+            {
+                client.StartAppliance(new StartApplianceRequest());
+            }
+            catch (RpcException ex)
+            {
+                Log.Error(ex, "The management service could not start the appliance.");
+            }
         }
 
         private void OnShutdownApplianceClick(object? sender, EventArgs e)
@@ -389,7 +410,7 @@ namespace Dalvitec.OPC.SystemTray
             string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
             var      httpHandler   = new HttpClientHandler()
             {
-                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+                ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"))
             };
 
             httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
@@ -398,10 +419,17 @@ namespace Dalvitec.OPC.SystemTray
             {
                 HttpHandler = httpHandler
             };
-            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            using var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
             var client      = new ApplianceControlClient(channel);
 
-            client.ShutdownAppliance(new ShutdownApplianceRequest());
+            try
+            {
+                client.ShutdownAppliance(new ShutdownApplianceRequest());
+            }
+            catch (RpcException ex)
+            {
+                Log.Error(ex, "The management service could not shut down the appliance.");
+            }
         }
 
         private void OnResetApplianceClick(object? sender, EventArgs e)
@@ -409,7 +437,7 @@ namespace Dalvitec.OPC.SystemTray
             string   pfxFilename   = Path.Combine(App.Current.AppDataPath, "client.pfx");
             var      httpHandler   = new HttpClientHandler()
             {
-                ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; }
+                ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"))
             };
 
             httpHandler.ClientCertificates.Add(new X509Certificate2(pfxFilename));
@@ -418,10 +446,17 @@ namespace Dalvitec.OPC.SystemTray
             {
                 HttpHandler = httpHandler
             };
-            var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+            using var channel     = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
             var client      = new ApplianceControlClient(channel);
 
-            client.ResetAppliance(new ResetApplianceRequest());
+            try
+            {
+                client.ResetAppliance(new ResetApplianceRequest());
+            }
+            catch (RpcException ex)
+            {
+                Log.Error(ex, "The management service could not reset the appliance.");
+            }
         }
 
         private void OnExitDalvitecClick(object? sender, EventArgs e)

@@ -1,3 +1,4 @@
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -32,6 +33,23 @@ public static class ServiceCertificate
     public static void GenerateClientCertificate(string path, bool overwrite)
     {
         Generate(path, overwrite, "CN=Dalvitec OPC Client", CLIENT_AUTHENTICATION_OID, _ => { });
+    }
+
+    /// <summary>
+    /// A client's check of the service: it accepts a server certificate that passes normal
+    /// validation or has the thumbprint of the service certificate at path.
+    /// </summary>
+    public static Func<HttpRequestMessage, X509Certificate2?, X509Chain?, SslPolicyErrors, bool> Validator(string path)
+    {
+        string? thumbprint = null;
+        if (File.Exists(path))
+        {
+            using var serviceCertificate = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+            thumbprint = serviceCertificate.Thumbprint;
+        }
+
+        return (_, certificate, _, errors) => errors == SslPolicyErrors.None
+            || (certificate != null && thumbprint != null && string.Equals(certificate.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase));
     }
 
     private static void Generate(string path, bool overwrite, string subject, string usageOid, Action<CertificateRequest> addNames)

@@ -59,9 +59,9 @@ public class SaveSettingsProgressViewModel : ObservableRecipient
             {
                 var clientCertPath = Path.Combine(App.Current.AppDataPath, "client.pfx");
                 var httpHandler = new HttpClientHandler();
-                httpHandler.ServerCertificateCustomValidationCallback = (message, cert, chain, sslPolicyErrors) => { return true; };
+                httpHandler.ServerCertificateCustomValidationCallback = Dalvitec.OPC.GRPC.ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
                 httpHandler.ClientCertificates.Add(new X509Certificate2(clientCertPath));
-                var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions { HttpHandler = httpHandler });
+                using var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions { HttpHandler = httpHandler });
                 var client = new SystemSetupClient(channel);
 
                 client.StartSystemSetup(new GRPC.StartSystemSetupRequest()
@@ -85,10 +85,16 @@ public class SaveSettingsProgressViewModel : ObservableRecipient
                     await StreamProgress(client);
                     executionStatus = client.GetSystemSetupExecutionStatus(new());
                 }
+
+                if (executionStatus.ExecutionStatus is GRPC.ExecutionStatus.RollingBack or GRPC.ExecutionStatus.RolledBack or GRPC.ExecutionStatus.Aborting or GRPC.ExecutionStatus.Aborted)
+                {
+                    throw new InvalidOperationException($"The settings were not saved, the setup ended {executionStatus.ExecutionStatus}.");
+                }
             }
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Exception thrown during progress");
+                Application.Current.Dispatcher.Invoke(() => MessageBox.Show("The settings could not be saved.", "Dalvitec Settings", MessageBoxButton.OK, MessageBoxImage.Error));
             }
 
             IsFinished = true;
@@ -98,9 +104,9 @@ public class SaveSettingsProgressViewModel : ObservableRecipient
 
     private async Task StreamProgress(SystemSetupClient client)
     {
-        var call = client.StreamSystemSetupStatus(new GRPC.SystemSetupStatusRequest());
+        using var call = client.StreamSystemSetupStatus(new GRPC.SystemSetupStatusRequest());
 
-        var cts = new CancellationTokenSource();
+        using var cts = new CancellationTokenSource();
         var cancellationToken = cts.Token;
 
         IAsyncEnumerator<GRPC.SystemSetupStatusResponse> enumerator = call.ResponseStream.ReadAllAsync(cancellationToken).GetAsyncEnumerator();

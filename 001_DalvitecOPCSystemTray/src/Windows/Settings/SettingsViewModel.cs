@@ -220,7 +220,7 @@ public class SettingsViewModel : ObservableRecipientValidator
             networkOptions.Dns1 = this.hostOnlyNetworkDNS1;
             networkOptions.Dns2 = this.hostOnlyNetworkDNS2;
 
-            var network = System.Net.IPNetwork2.Parse(networkOptions.NetworkAddress, CidrGuess.ClassFull);
+            var network = System.Net.IPNetwork2.Parse(networkOptions.NetworkAddress, networkOptions.Subnet);
             var cidr = System.Net.IPNetwork2.ToCidr(IPAddress.Parse(networkOptions.Subnet));
             var subNet = network.Subnet(cidr);
             var range = subNet[subNet.Count - 1].ListIPAddress(Filter.Usable);
@@ -259,14 +259,11 @@ public class SettingsViewModel : ObservableRecipientValidator
     {
         var clientAuthenticationCertificatePath = Path.Combine(App.Current.AppDataPath, "client.pfx");
         var httpClientHandler = new HttpClientHandler();
-        httpClientHandler.ServerCertificateCustomValidationCallback = delegate (System.Net.Http.HttpRequestMessage message, System.Security.Cryptography.X509Certificates.X509Certificate2 cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
-        {
-            return true;
-        };
+        httpClientHandler.ServerCertificateCustomValidationCallback = GRPC.ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
         httpClientHandler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(clientAuthenticationCertificatePath)!);
         var httpClient = new Grpc.Net.Client.GrpcChannelOptions() { HttpHandler = httpClientHandler };
 
-        var grpcChannel = Grpc.Net.Client.GrpcChannel.ForAddress("https://localhost:28443", httpClient);
+        using var grpcChannel = Grpc.Net.Client.GrpcChannel.ForAddress("https://localhost:28443", httpClient);
 
         var grpcClient = new GRPC.Configuration.ConfigurationClient(grpcChannel);
         var grpcResponse = grpcClient.GetConfiguration(new GRPC.GetConfigurationRequest());

@@ -82,9 +82,9 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
                 Log.Information("Detecting runtime");
                 var certPath = Path.Combine(App.Current.AppDataPath, "client.pfx");
                 var httpHandler = new HttpClientHandler();
-                httpHandler.ServerCertificateCustomValidationCallback = (HttpRequestMessage message, X509Certificate2? cert, X509Chain? chain, System.Net.Security.SslPolicyErrors sslPolicyErrors) => true;
+                httpHandler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
                 httpHandler.ClientCertificates.Add(new X509Certificate2(certPath));
-                var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions { HttpHandler = httpHandler });
+                using var channel = GrpcChannel.ForAddress("https://localhost:28443", new GrpcChannelOptions { HttpHandler = httpHandler });
                 Log.Information("Creating grpc client");
                 var client = new EnvironmentClient(channel);
                 Log.Information("Calling api");
@@ -162,7 +162,7 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels
                 Log.Error(e.Error, "Error occurred detecting environment prior to setup.");
             }
 
-            if (environmentIssueDetected || e.Error != null)
+            if ((environmentIssueDetected || e.Error != null) && isCancelled == false)
             {
                 Log.Information("Environment problem");
                 Messenger.Send(new FailurePageTransitionRequest(environmentIssueMessage!));

@@ -137,9 +137,8 @@ internal class HostOnlyNetworkSettingsViewModel : BaseViewModel, IHostOnlyNetwor
 
 		try
 		{
-			// ClassFull guess yields a classful network, which is then split by the chosen mask;
-			// the last subnet is used.
-			var parsedNetwork = IPNetwork.Parse(this.model.Network.NetworkAddress, CidrGuess.ClassFull);
+			// The entered network under the chosen mask; split by that mask, it is its own last subnet.
+			var parsedNetwork = IPNetwork.Parse(this.model.Network.NetworkAddress, this.model.Network.Subnet);
 			var cidrSubnetMask = IPNetwork.ToCidr(IPAddress.Parse(this.model.Network.Subnet));
 			var subnetList = parsedNetwork.Subnet(cidrSubnetMask);
 

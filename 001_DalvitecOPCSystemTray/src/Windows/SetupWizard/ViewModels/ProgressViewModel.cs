@@ -73,13 +73,13 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
         var path = Path.Combine(App.Current.AppDataPath, "client.pfx");
         var httpHandler = new HttpClientHandler();
 
-        // Return `true` to allow certificates that are untrusted/invalid
-        httpHandler.ServerCertificateCustomValidationCallback = delegate { return true; };
+        // Accepts only the service's own certificate
+        httpHandler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
         httpHandler.ClientCertificates.Add(new X509Certificate2(path));
 
         // Create gRPC channel
         var channelOptions = new GrpcChannelOptions { HttpHandler = httpHandler };
-        var channel = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+        using var channel = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
         var client = new SystemSetupClient(channel);
 
         var cancelRequest = new CancelSystemSetupRequest();
@@ -118,13 +118,13 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
                 var path = Path.Combine(App.Current.AppDataPath, "client.pfx");
                 var httpHandler = new HttpClientHandler();
 
-                // Return `true` to allow certificates that are untrusted/invalid
-                httpHandler.ServerCertificateCustomValidationCallback = delegate { return true; };
+                // Accepts only the service's own certificate
+                httpHandler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
                 httpHandler.ClientCertificates.Add(new X509Certificate2(path));
 
                 // Create gRPC channel
                 var channelOptions = new GrpcChannelOptions { HttpHandler = httpHandler };
-                var channel = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
+                using var channel = GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
 
                 var client = new SystemSetupClient(channel);
 
@@ -214,8 +214,8 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
     }
     private async Task StreamProgress(SystemSetupClient client)
     {
-        var streamingCall = client.StreamSystemSetupStatus(new SystemSetupStatusRequest());
-        var cancellationTokenSource = new CancellationTokenSource();
+        using var streamingCall = client.StreamSystemSetupStatus(new SystemSetupStatusRequest());
+        using var cancellationTokenSource = new CancellationTokenSource();
         var cancellationToken = cancellationTokenSource.Token;
         await foreach (var response in streamingCall.ResponseStream.ReadAllAsync(cancellationToken))
         {
