@@ -125,6 +125,8 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard
             this.forwardCommand.NotifyCanExecuteChanged();
             this.OnPropertyChanged(nameof(this.WizardBackgroundVisibility));
             this.OnPropertyChanged(nameof(this.ForwardButtonText));
+            this.OnPropertyChanged(nameof(this.BackwardButtonText));
+            this.OnPropertyChanged(nameof(this.CancelButtonText));
             this.OnPropertyChanged(nameof(this.CancelButtonVisibility));
             this.OnPropertyChanged(nameof(this.UACShieldVisibility));
         }

@@ -44,6 +44,9 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard
     [DllImport("Shell32.dll", EntryPoint = "SHGetStockIconInfo")]
     static extern int SHGetStockIconInfo(SHSTOCKICONID siid, SHGSI uFlags, ref SHSTOCKICONINFO psii);
 
+    [DllImport("User32.dll")]
+    static extern bool DestroyIcon(IntPtr hIcon);
+
     /// <summary>
     /// Under UAC, a filtered admin token reports false here until the process is elevated, so the
     /// shield is shown in that case too.
@@ -64,7 +67,10 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard
       sii.cbSize = (uint)Marshal.SizeOf(typeof(SHSTOCKICONINFO));
       // A failing HRESULT becomes an exception here instead of going on with an unset hIcon.
       Marshal.ThrowExceptionForHR(SHGetStockIconInfo(SHSTOCKICONID.SIID_SHIELD, SHGSI.SHGSI_ICON | SHGSI.SHGSI_SMALLICON, ref sii));
-      return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(sii.hIcon, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+      // The bitmap is a copy, so the shell's icon handle is destroyed after it.
+      var icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(sii.hIcon, System.Windows.Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+      DestroyIcon(sii.hIcon);
+      return icon;
     }
   }
 }
