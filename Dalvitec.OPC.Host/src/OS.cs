@@ -81,7 +81,7 @@ namespace Dalvitec.OPC.Host
 
         // A zero status means the product type matched a workstation edition; any other status,
         // including a mismatch, gives false.
-        return RtlVerifyVersionInfo(ref verInfo, VER_PRODUCT_TYPE, conditionMask) == 0U;
+        return RtlVerifyVersionInfo(ref verInfo, VER_PRODUCT_TYPE, conditionMask) == STATUS_SUCCESS;
       }
     }
   }

@@ -47,19 +47,19 @@ namespace Dalvitec.OPC.Host.Networking
       var maskBytes = Mask.GetAddressBytes();
       var subnetBytes = subnet.GetAddressBytes();
 
-      // Despite its name, this flag is true when the network is all zeros, which is rejected.
-      bool isValidNetwork = true;
+      // True when the network is all zeros, which is rejected.
+      bool isZeroNetwork = true;
 
       for (int i = 0; i < networkBytes.Length; i++)
       {
         if (networkBytes[i] != 0)
         {
-          isValidNetwork = false;
+          isZeroNetwork = false;
           break;
         }
       }
 
-      if (isValidNetwork)
+      if (isZeroNetwork)
       {
         throw new ArgumentException("A valid network address was not supplied");
       }
