@@ -69,20 +69,18 @@ public partial class ISOFileBuilder : IDisposable
 		{
 			throw new IOException("Failed to create ISO image");
 		}
-		using (FileStream fileWritetream = File.Create(isoPath))
+		using (FileStream fileWriteStream = File.Create(isoPath))
 		{
 			int readBytes = 0;
-			int totalBytes = 0;
 			do
 			{
 				// Copies one 2048-byte sector per pass and a short read ends the loop. For
 				// example, a 5000-byte stream is read as 2048, 2048 and 904 bytes.
 				var buf = this.Read (istreamIso, 2048, out readBytes);
-				fileWritetream.Write(buf, 0, readBytes);
-				totalBytes += readBytes;
+				fileWriteStream.Write(buf, 0, readBytes);
 			} while (readBytes == 2048);
-			fileWritetream.Flush();
-			fileWritetream.Close();
+			fileWriteStream.Flush();
+			fileWriteStream.Close();
 		}
 		Marshal.ReleaseComObject(istreamIso);
 		Marshal.ReleaseComObject(result);
