@@ -18,7 +18,7 @@ namespace Dalvitec.OPC.RestClient
 {
     public class Client : IClient
     {
-        private const string DEFAULT_OPC_PORT = "29443";
+        private const int DEFAULT_OPC_PORT = 29443;
         private readonly Uri baseUri;
         private readonly string token;
         private readonly HttpClient httpClient;
@@ -28,7 +28,7 @@ namespace Dalvitec.OPC.RestClient
         {
             this.token = token;
 
-            var builder = new UriBuilder("https", host, Convert.ToInt32(DEFAULT_OPC_PORT));
+            var builder = new UriBuilder("https", host, DEFAULT_OPC_PORT);
             baseUri = builder.Uri;
 
             if (handler == null)
@@ -42,7 +42,7 @@ namespace Dalvitec.OPC.RestClient
                 return true;
             };
 
-            httpClient = new HttpClient((HttpMessageHandler)handler);
+            httpClient = new HttpClient(handler);
             httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {token}");
             httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
 

@@ -74,7 +74,7 @@ namespace Dalvitec.OPC.RestClient
                 .Build();
             tusClient.UploadProgress += delegate (ITusClient _, ITusUploadContext context)
             {
-                OnUploadProgress((int)Math.Round(100 * context.UploadPercentage));
+                OnUploadProgress(Math.Round(100 * context.UploadPercentage));
             };
         }
 
@@ -104,7 +104,7 @@ namespace Dalvitec.OPC.RestClient
         }
 
         /// <summary>
-        /// Start uploading an file and and instance import.
+        /// Start uploading a file and an instance import.
         /// </summary>
         /// <returns>true on success / false on error.</returns>
         public bool Start()
