@@ -33,7 +33,7 @@ public static class Programs
 
     public static (int ExitCode, string Output) Cli(string[] args, Dictionary<string, string>? environment = null)
     {
-        using var process = Process.Start(Start(Output("010_DalvitecOPCManagementCLI", "Dalvitec.OPC.ManagementCLI"), args, environment))!;
+        using var process = Process.Start(Start(Output("Dalvitec.OPC.ManagementCLI", "Dalvitec.OPC.ManagementCLI"), args, environment))!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
         process.WaitForExit();

@@ -17,7 +17,7 @@ namespace Dalvitec.OPC.ManagementCLI.Commands
             ApplianceRuntime
         }
 
-        public class Handler : BaseCommandHandler
+        public new class Handler : BaseCommandHandler
         {
             private readonly ApplianceOptions applianceOptions;
 

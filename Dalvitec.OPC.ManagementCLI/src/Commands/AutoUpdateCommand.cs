@@ -99,9 +99,9 @@ internal class AutoUpdateCommand : Command
             var cts = new CancellationTokenSource();
             // With headers-only completion, the body is streamed to disk instead of being buffered
             // in memory.
-            manifestResponse = await client.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead, cts.Token);
+            var installerResponse = await client.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead, cts.Token);
 
-            if (manifestResponse.IsSuccessStatusCode == false)
+            if (installerResponse.IsSuccessStatusCode == false)
             {
                 cts.Cancel();
 
@@ -113,7 +113,7 @@ internal class AutoUpdateCommand : Command
 
             // Both streams are closed before hashing, so the file is fully written and no longer
             // held open by the writer.
-            await using (var sourceStream = manifestResponse.Content.ReadAsStream(cts.Token))
+            await using (var sourceStream = installerResponse.Content.ReadAsStream(cts.Token))
             {
                 await using var destinationStream = File.Create(installerFilePath);
 

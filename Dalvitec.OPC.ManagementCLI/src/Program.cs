@@ -51,12 +51,12 @@ namespace Dalvitec.OPC.ManagementCLI
             // Files.
             get
             {
-                var ProgramFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                var ExecutablePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly()!.Location);
+                var programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                var executablePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly()!.Location);
 
-                if (!ExecutablePath!.StartsWith(ProgramFilesPath))
+                if (!executablePath!.StartsWith(programFilesPath))
                 {
-                    return ExecutablePath;
+                    return executablePath;
                 }
 
                 return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), APPDATA_VENDOR_NAME);
@@ -77,14 +77,14 @@ namespace Dalvitec.OPC.ManagementCLI
             {
                 // The folder is created on every read if missing, so callers can write straight
                 // into it. Each access touches the disk.
-                var AppDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), APPDATA_VENDOR_NAME);
+                var appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), APPDATA_VENDOR_NAME);
 
-                if (!Directory.Exists(AppDataPath))
+                if (!Directory.Exists(appDataPath))
                 {
-                    Directory.CreateDirectory(AppDataPath);
+                    Directory.CreateDirectory(appDataPath);
                 }
 
-                return AppDataPath;
+                return appDataPath;
             }
         }
 

@@ -37,7 +37,7 @@ internal class ImportLegacyConfigurationCommand : Command
         AddArgument(fileArgument);
     }
 
-    public class Handler : BaseCommandHandler
+    public new class Handler : BaseCommandHandler
     {
         public string File { get; set; } = string.Empty;
 
