@@ -51,7 +51,7 @@ public static class Programs
 
         public Service()
         {
-            process = Process.Start(Start(Output("009_DalvitecOPCManagementService", "Dalvitec.OPC.ManagementService"), Array.Empty<string>(), null))!;
+            process = Process.Start(Start(Output("Dalvitec.OPC.ManagementService", "Dalvitec.OPC.ManagementService"), Array.Empty<string>(), null))!;
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (true)
             {

@@ -37,7 +37,7 @@ public class SystemSetupThreadFactory : ISystemSetupThreadFactory
     /// <summary>
     ///     Instantiates and returns a system setup thread instance.
     /// </summary>
-    /// <param name="pendingActions">The code to execute all the action to mage the set up</param>
+    /// <param name="pendingActions">The code to execute all the actions to make the set up</param>
     /// <param name="context">Set up context used by the running actions.</param>
     /// <param name="statusChangeHandler">Handler used to trigger when the execution status of the set up process is changed</param>
     /// <param name="reportProgressHandler">Progress update handler used to report messages back to the web admin console</param>
@@ -59,7 +59,7 @@ public class SystemSetupThreadFactory : ISystemSetupThreadFactory
     /// <summary>
     ///     Instantiates and returns a system setup thread instance. This set up will not start from the beginning.
     /// </summary>
-    /// <param name="pendingActions">The code to execute all the action to mage the set up</param>
+    /// <param name="pendingActions">The code to execute all the actions to make the set up</param>
     /// <param name="completedActions">Action codes which are already executed before the reboot </param>
     /// <param name="context">Set up context used by the running actions.</param>
     /// <param name="statusChangeHandler">Handler used to trigger when the execution status of the set up process is changed</param>

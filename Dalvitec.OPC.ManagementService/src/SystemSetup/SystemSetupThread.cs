@@ -58,7 +58,7 @@ public class SystemSetupThread : ISystemSetupThread
     private readonly int totalTasks;
 
     /// <summary>
-    ///     The code to execute all the action to mage the set up
+    ///     The code to execute all the actions to make the set up
     /// </summary>
     private List<IAction> pendingActions;
 
@@ -88,7 +88,7 @@ public class SystemSetupThread : ISystemSetupThread
     /// <param name="statusChecker">Status checker object used to pause and resume any running background checks during the set up</param>
     /// <param name="configurationWriter">Configuration writer used to save the new configuration</param>
     /// <param name="stateFileWriter">Setup state file writer used to record actions if a reboot is required to continue the processing.</param>
-    /// <param name="pendingActions">The code to execute all the action to mage the set up</param>
+    /// <param name="pendingActions">The code to execute all the actions to make the set up</param>
     /// <param name="context">Set up context used by the running actions.</param>
     /// <param name="statusChangeHandler">Handler used to trigger when the execution status of the set up process is changed</param>
     /// <param name="reportProgressHandler">Progress update handler used to report messages back to the web admin console</param>
@@ -122,7 +122,7 @@ public class SystemSetupThread : ISystemSetupThread
     /// <param name="statusChecker">Status checker object used to pause and resume any running background checks during the set up</param>
     /// <param name="configurationWriter">Configuration writer used to save the new configuration</param>
     /// <param name="stateFileWriter">Setup state file writer used to record actions if a reboot is required to continue the processing.</param>
-    /// <param name="pendingActions">The code to execute all the action to mage the set up</param>
+    /// <param name="pendingActions">The code to execute all the actions to make the set up</param>
     /// <param name="completedActions">Action codes which are already executed before the reboot </param>
     /// <param name="context">Set up context used by the running actions.</param>
     /// <param name="statusChangeHandler">Handler used to trigger when the execution status of the set up process is changed</param>
@@ -393,8 +393,6 @@ public class SystemSetupThread : ISystemSetupThread
 
         foreach (IAction action in actions)
         {
-            string actionName;
-
             // FullName is null only for generic parameters and some open generic types. Such a
             // name could not be restored after a reboot, so it fails the state write.
             string? fullName = action.GetType().FullName;
@@ -403,8 +401,7 @@ public class SystemSetupThread : ISystemSetupThread
                 throw new Exception("The actions full name must not be null");
             }
 
-            actionName = fullName;
-            actionNames.Add(actionName);
+            actionNames.Add(fullName);
         }
 
         return actionNames;

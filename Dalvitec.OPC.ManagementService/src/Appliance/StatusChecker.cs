@@ -28,7 +28,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
     /// Starts at the long interval, so until a subscriber arrives the loop sleeps 30000 ms between
     /// checks.
     /// </summary>
-    private int StatusCheckPollTime { get; set; } = 30000;
+    private int StatusCheckPollTime { get; set; } = LONG_STATUS_CHECK_INTERVAL_MS;
 
     private readonly IClientFactory clientFactory;
     private readonly IOptionsMonitor<NetworkOptions> networkOptions;
@@ -49,7 +49,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
 
     private ApplianceMachineState? lastMachineState;
     private OPCState? latestOpcStatus;
-    private int lastestProblemCheckCount = 0;
+    private int latestProblemCount = 0;
 
     private IDictionary<string, InstanceItem>? lastInstanceList;
 
@@ -174,11 +174,11 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
                     var ip = string.Empty;
 
                     IApplianceRuntime? runtime = applianceRuntimeFactory.Runtime;
-                    IApplianceMachine? mac = runtime?.DefaultMachine;
-                    if (mac != null)
+                    IApplianceMachine? machine = runtime?.DefaultMachine;
+                    if (machine != null)
                     {
                         // Get the current state, which may or may not be accurate.
-                        machineState = mac.State;
+                        machineState = machine.State;
                     }
 
                     // This step is mainly to detect the initial state of the machine since the status may not have been checked until now.
@@ -191,7 +191,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
                         IApplianceRuntimeNetwork? network = runtime.GetNetwork(networkOptions.CurrentValue.NetworkMode);
                         // An empty address means no lease yet; controller polling is skipped and
                         // only the machine state can trigger a notification.
-                        ip = network.GetMachineExternalIP(mac);
+                        ip = network.GetMachineExternalIP(machine);
 
                         // if the machine is in an IP leased state.
                         if (!string.IsNullOrEmpty(ip))
@@ -212,7 +212,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
                         var expectedOPCState = this.latestOpcStatus ?? OPCState.UNKNOWN;
                         // Carries the cached controller values, so a pass that could not reach the
                         // controller still reports the last known state, count and instances.
-                        var applianceStatus = new ApplianceStatus(machineState, expectedOPCState, (uint)this.lastestProblemCheckCount, this.lastInstanceList);
+                        var applianceStatus = new ApplianceStatus(machineState, expectedOPCState, (uint)this.latestProblemCount, this.lastInstanceList);
                         Broadcast?.Invoke(applianceStatus);                   
                     }
 
@@ -294,7 +294,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
         };
 
         // A change in problem count alone is enough to notify, even when the state is the same.
-        if (this.latestOpcStatus != state || this.lastestProblemCheckCount != problemCount)
+        if (this.latestOpcStatus != state || this.latestProblemCount != problemCount)
         {
             Log.Debug("OPC status or problem count changed");
 
@@ -306,7 +306,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
 
         // cache state and count.
         this.latestOpcStatus = state;
-        this.lastestProblemCheckCount = problemCount;
+        this.latestProblemCount = problemCount;
 
         return result;
     }
@@ -393,7 +393,7 @@ public class StatusChecker : IStatusChecker, IBroadcastable<ApplianceStatus>
                 ports.Add(item.Value.Https_Port);
             }
 
-            Dalvitec.OPC.Appliance.Contracts.IApplianceMachine machine = this.applianceRuntimeFactory.Runtime.DefaultMachine;
+            IApplianceMachine machine = this.applianceRuntimeFactory.Runtime.DefaultMachine;
 
             // This is idempotent.
             nat.MapPorts(machine, ports);

@@ -79,8 +79,8 @@ public class UserDataGenerator
     /// </summary>
     /// <param name="isoPath">Path to save ISO to</param>
     /// <param name="authToken">OPC API authentication token</param>
-    /// <param name="accessHost">Hostname or IP address that users will connecti to to access setup wizard</param>
-    /// <param name="secureAccessHost">Hostname or IP address that users will connecti to to access secure admin interface</param>
+    /// <param name="accessHost">Hostname or IP address that users will connect to to access setup wizard</param>
+    /// <param name="secureAccessHost">Hostname or IP address that users will connect to to access secure admin interface</param>
     /// <param name="networkIPAllocationStrategy">How the appliance obtains its IP address</param>
     /// <param name="networkIpAddress">Static IP address of the appliance</param>
     /// <param name="networkSubnet">Subnet mask of the appliance network</param>

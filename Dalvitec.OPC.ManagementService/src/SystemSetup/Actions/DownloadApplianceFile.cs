@@ -55,9 +55,9 @@ public class DownloadApplianceFile : BaseAction
          */
         Task.Run(async () =>
         {
-            IApplianceRuntime applianceContext = context.ApplianceRuntime;
-            string downloadUrl = applianceContext.ApplianceDownloadUrl;
-            string localPath = applianceContext.ApplianceLocalFilePath;
+            IApplianceRuntime applianceRuntime = context.ApplianceRuntime;
+            string downloadUrl = applianceRuntime.ApplianceDownloadUrl;
+            string localPath = applianceRuntime.ApplianceLocalFilePath;
             string destinationPath = Path.Combine(applicationOptions.CurrentValue.CommonAppDataStoragePath, localPath);
 
             // An existing file counts as already downloaded, with no size or content check. This
@@ -101,7 +101,7 @@ public class DownloadApplianceFile : BaseAction
                                     {
                                         // Each progress report is a percentage of the whole file,
                                         // for example 536870912 of 1073741824 bytes gives 50.
-                                        float percentage = ((float)totalBytesRead / totalSize.Value) * 100f;
+                                        float percentage = (totalBytesRead / totalSize.Value) * 100f;
                                         string readSize = Math.Round(totalBytesRead / (double)GIGABYTE, 2).ToString();
                                         progressChangeHandler($"Downloading VM file ({readSize} GB of {totalSizeHuman} GB downloaded)", percentage);
                                     }
