@@ -147,7 +147,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
             }
 
             if (newPorts.Count > 0) {
-                var externalIPAddress = machine.IPAddress;
+                var machineIPAddress = machine.IPAddress;
 
                 foreach (var newPort in newPorts) {
                     Log.Information("Adding port map for port {0}", newPort);
@@ -157,7 +157,7 @@ namespace Dalvitec.OPC.Appliance.HyperV
                     while (true) {
                         try {
                             PowerShell.Execute(
-                                string.Format(ADD_PORT_MAP_CMD_TEMPLATE, Name, externalIPAddress, newPort)
+                                string.Format(ADD_PORT_MAP_CMD_TEMPLATE, Name, machineIPAddress, newPort)
                             );
 
                             break;

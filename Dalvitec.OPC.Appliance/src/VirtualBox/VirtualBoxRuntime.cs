@@ -70,8 +70,8 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
         {
             get
             {
-                using ManagementObjectSearcher Searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
-                using ManagementObjectCollection devices = Searcher.Get();
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
+                using ManagementObjectCollection devices = searcher.Get();
                 using ManagementObjectCollection.ManagementObjectEnumerator deviceCollection = devices.GetEnumerator();
                 deviceCollection.MoveNext();
                 ManagementBaseObject device = deviceCollection.Current;
@@ -135,7 +135,7 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             var cppRedistributableResult = OctaneEngine.Engine.DownloadFile(CPPREDISTRIBUTABLE_INSTALL_URL, loggerFactory, cppRedistributablePath, downloadConfiguration, pts, cts);
             cppRedistributableResult.Wait();
 
-            OctaneEngine.OctaneConfiguration oeConfig = new OctaneEngine.OctaneConfiguration()
+            OctaneEngine.OctaneConfiguration virtualBoxDownloadConfiguration = new OctaneEngine.OctaneConfiguration()
             {
                 Parts = 4,
                 BufferSize = 8192,
@@ -149,14 +149,14 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
             };
 
             string downloadPath = Path.Combine(Path.GetTempPath(), "VirtualBox-" + Guid.NewGuid().ToString() + ".exe");
-            var result = OctaneEngine.Engine.DownloadFile(VIRTUALBOX_INSTALL_URL, loggerFactory, downloadPath, oeConfig, pts, cts);
+            var result = OctaneEngine.Engine.DownloadFile(VIRTUALBOX_INSTALL_URL, loggerFactory, downloadPath, virtualBoxDownloadConfiguration, pts, cts);
             result.Wait();
 
-            Process vboxInstaller = null;
+            Process installer = null;
 
             progressHandler.Invoke("Installing C++ redistributable", -1);
 
-            vboxInstaller = Process.Start(new ProcessStartInfo()
+            installer = Process.Start(new ProcessStartInfo()
             {
                 FileName = cppRedistributablePath,
                 Arguments = "/install /quiet /norestart",
@@ -166,27 +166,27 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                 CreateNoWindow = true
             });
 
-            if (vboxInstaller is null)
+            if (installer is null)
             {
                 throw new Exception("Failed to start Virtualbox installer");
             }
 
-            vboxInstaller.WaitForExit();
+            installer.WaitForExit();
             bool rebootRequired = false;
-            if (vboxInstaller.ExitCode == 3010)
+            if (installer.ExitCode == 3010)
             {
                 Log.Information("C++ redistributable installed but requires a restart");
                 rebootRequired = true;
             }
-            else if (vboxInstaller.ExitCode != 0)
+            else if (installer.ExitCode != 0)
             {
                 Log.Error("C++ redistributable installer returned non-zero exit code.");
             }
-            vboxInstaller.Dispose();
+            installer.Dispose();
 
             progressHandler.Invoke("Installing VirtualBox", -1);
 
-            vboxInstaller = Process.Start(new ProcessStartInfo()
+            installer = Process.Start(new ProcessStartInfo()
             {
                 FileName = downloadPath,
                 Arguments = "--silent",
@@ -196,22 +196,22 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
                 CreateNoWindow = true
             });
 
-            if (vboxInstaller is null)
+            if (installer is null)
             {
                 throw new Exception("Failed to start Virtualbox installer");
             }
 
-            vboxInstaller.WaitForExit();
-            if (vboxInstaller.ExitCode == 3010)
+            installer.WaitForExit();
+            if (installer.ExitCode == 3010)
             {
                 Log.Information("Virtualbox installed but requires a restart");
                 rebootRequired = true;
             }
-            else if (vboxInstaller.ExitCode != 0)
+            else if (installer.ExitCode != 0)
             {
                 Log.Error("Virtualbox installer returned non-zero exit code.");
             }
-            vboxInstaller.Dispose();
+            installer.Dispose();
 
             if (rebootRequired)
             {
@@ -288,13 +288,13 @@ namespace Dalvitec.OPC.Appliance.VirtualBox
 
                 if (exists)
                 {
-                    int[] itemsDisabled = new int[descriptions.Length];
+                    int[] itemsEnabled = new int[descriptions.Length];
                     for (int i = 0; i < descriptions.Length; ++i)
                     {
-                        itemsDisabled[i] = 1; // enabled
+                        itemsEnabled[i] = 1; // enabled
                     }
 
-                    description.SetFinalValues(itemsDisabled, bstrValues, bstrRefs);
+                    description.SetFinalValues(itemsEnabled, bstrValues, bstrRefs);
                 }
                 else
                 {

@@ -101,7 +101,7 @@ namespace Dalvitec.OPC.Appliance
             }
 
             Log.Information("Enabled Hyper-V features: {0}", string.Join(", ", installedFeatures));
-            Log.Information("Disabled Hyper-V featuers: {0}", string.Join(", ", availableFeatures));
+            Log.Information("Disabled Hyper-V features: {0}", string.Join(", ", availableFeatures));
 
             // Counting works only because each required name appears once in the query output; 3
             // enabled plus 2 disabled equals 5 and selects Hyper-V.
@@ -151,7 +151,7 @@ namespace Dalvitec.OPC.Appliance
             }
 
             Log.Information("Enabled Hyper-V features: {0}", string.Join(", ", installedFeatures));
-            Log.Information("Disabled Hyper-V featuers: {0}", string.Join(", ", availableFeatures));
+            Log.Information("Disabled Hyper-V features: {0}", string.Join(", ", availableFeatures));
 
             // For example 4 installed plus 0 available matches the 4 required names and selects
             // Hyper-V.
