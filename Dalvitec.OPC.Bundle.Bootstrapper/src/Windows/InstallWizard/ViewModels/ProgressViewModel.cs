@@ -110,7 +110,7 @@ public class ProgressViewModel : BaseViewModel
   {
     try
     {
-      var dispatchResult = BootstrapperDispatcher.Invoke(() =>
+      BootstrapperDispatcher.Invoke(() =>
       {
         return Messenger.Send(new Messages.OutOfBandPageTransitionRequest(typeof(Pages.FailedPage)));
       });
@@ -128,7 +128,7 @@ public class ProgressViewModel : BaseViewModel
     {
       if (e.Status < 0)
       {
-        var dispatchResult = BootstrapperDispatcher.Invoke(() =>
+        BootstrapperDispatcher.Invoke(() =>
         {
           return Messenger.Send(new Messages.OutOfBandPageTransitionRequest(typeof(Pages.FailedPage)));
         });
@@ -211,21 +211,21 @@ public class ProgressViewModel : BaseViewModel
 
       if (e.Status >= 0)
       {
-        var dispatchResult = BootstrapperDispatcher.Invoke(() =>
+        BootstrapperDispatcher.Invoke(() =>
         {
           return Messenger.Send(new Messages.OutOfBandPageTransitionRequest(typeof(Pages.FinishedPage)));
         });
       }
       else if (cancellationRequested)
       {
-        var dispatchResult = BootstrapperDispatcher.Invoke(() =>
+        BootstrapperDispatcher.Invoke(() =>
         {
           return Messenger.Send(new Messages.OutOfBandPageTransitionRequest(typeof(Pages.CancelledPage)));
         });
       }
       else
       {
-        var dispatchResult = BootstrapperDispatcher.Invoke(() =>
+        BootstrapperDispatcher.Invoke(() =>
         {
           return Messenger.Send(new Messages.OutOfBandPageTransitionRequest(typeof(Pages.FailedPage)));
         });

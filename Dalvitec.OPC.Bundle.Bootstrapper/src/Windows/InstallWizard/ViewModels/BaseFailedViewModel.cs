@@ -9,7 +9,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.InstallWizard.ViewModels;
 
 public abstract class BaseFailedViewModel : BaseViewModel
 {
-  private string zippedLogsFilePath = string.Empty;
+  private string zippedLogsDirectory = string.Empty;
 
   #region CTOR
 
@@ -28,9 +28,9 @@ public abstract class BaseFailedViewModel : BaseViewModel
   /// </summary>
   public string ZippedLogsDirectory
   {
-    get { return zippedLogsFilePath; }
+    get { return zippedLogsDirectory; }
     internal set
-    { SetProperty(ref zippedLogsFilePath, value); }
+    { SetProperty(ref zippedLogsDirectory, value); }
   }
 
   #endregion

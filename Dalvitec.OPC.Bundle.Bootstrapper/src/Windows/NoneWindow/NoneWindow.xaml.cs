@@ -29,7 +29,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
 
             this.Bootstrapper.Error += OnError;
             this.Bootstrapper.DetectBegin += OnDetectBegin;
-            this.Bootstrapper.DetectRelatedBundle += OnDetectbundle;
+            this.Bootstrapper.DetectRelatedBundle += OnDetectRelatedBundle;
             this.Bootstrapper.DetectComplete += OnDetectComplete;
             this.Bootstrapper.PlanComplete += OnPlanComplete;
             this.Bootstrapper.ExecuteProgress += OnExecuteProgress;
@@ -99,7 +99,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
             }
         }
 
-        private void OnDetectbundle(object sender, DetectRelatedBundleEventArgs e)
+        private void OnDetectRelatedBundle(object sender, DetectRelatedBundleEventArgs e)
         {
             try
             {
@@ -111,8 +111,8 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
                     Log.Information("Current bundle version: {0}", this.BundleVersion);
                     Log.Information("Related bundle version: {0}", e.Version);
 
-                    var isImportingLegacyportal = Version.Parse(e.Version).Major == 1;
-                    this.Bootstrapper.Engine.SetVariableNumeric("ImportLegacyConfiguration", isImportingLegacyportal ? 1 : 0);
+                    var isImportingLegacyPortal = Version.Parse(e.Version).Major == 1;
+                    this.Bootstrapper.Engine.SetVariableNumeric("ImportLegacyConfiguration", isImportingLegacyPortal ? 1 : 0);
 
                     int comparison = this.Bootstrapper.Engine.CompareVersions(BundleVersion, e.Version);
                     if (0 == comparison && Models.UpgradeState.Nether == this.InstallDetectionResult.UpgradeState)
@@ -134,7 +134,7 @@ namespace Dalvitec.OPC.Bundle.Bootstrapper.Windows.NoneWindow
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "Encountered failure during OnDetectbundle");
+                Log.Error(ex, "Encountered failure during OnDetectRelatedBundle");
                 throw;
             }
         }
