@@ -261,9 +261,9 @@ public class SettingsViewModel : ObservableRecipientValidator
         var httpClientHandler = new HttpClientHandler();
         httpClientHandler.ServerCertificateCustomValidationCallback = GRPC.ServiceCertificate.Validator(Path.Combine(App.Current.AppDataPath, "service.pfx"));
         httpClientHandler.ClientCertificates.Add(new System.Security.Cryptography.X509Certificates.X509Certificate2(clientAuthenticationCertificatePath)!);
-        var httpClient = new Grpc.Net.Client.GrpcChannelOptions() { HttpHandler = httpClientHandler };
+        var channelOptions = new Grpc.Net.Client.GrpcChannelOptions() { HttpHandler = httpClientHandler };
 
-        using var grpcChannel = Grpc.Net.Client.GrpcChannel.ForAddress("https://localhost:28443", httpClient);
+        using var grpcChannel = Grpc.Net.Client.GrpcChannel.ForAddress("https://localhost:28443", channelOptions);
 
         var grpcClient = new GRPC.Configuration.ConfigurationClient(grpcChannel);
         var grpcResponse = grpcClient.GetConfiguration(new GRPC.GetConfigurationRequest());

@@ -219,7 +219,7 @@ internal class ProgressViewModel: BaseViewModel, IProgressViewModel
         var cancellationToken = cancellationTokenSource.Token;
         await foreach (var response in streamingCall.ResponseStream.ReadAllAsync(cancellationToken))
         {
-            var newInstallProgress = ((float)(response.CurrentTask - 1) / (float)response.TotalTasks) * 100;
+            var newInstallProgress = ((float)(response.CurrentTask - 1) / response.TotalTasks) * 100;
             var newInstallStatus = string.Format("{0}/{1} tasks completed", response.CurrentTask - 1, response.TotalTasks);
 
             Log.Information("Received progress update");

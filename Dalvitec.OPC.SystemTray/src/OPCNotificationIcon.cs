@@ -15,8 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Resources;
-using System.Runtime.InteropServices;
-using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Windows;
@@ -99,28 +97,28 @@ namespace Dalvitec.OPC.SystemTray
                                                            separator3, settingsMenuItem, separator4, exitMenuItem });
             menuStrip.Opening += OnMenuStripOpening;
 
-            managementLoginMenuItem.Text    = (string)resourceManager.GetString("ManagementLoginMenuItem")!;
+            managementLoginMenuItem.Text    = resourceManager.GetString("ManagementLoginMenuItem")!;
             managementLoginMenuItem.Click  += OnManagementLoginClick;
 
-            showApplianceMenuItem.Text      = (string)resourceManager.GetString("ShowApplianceMenuItem")!;
+            showApplianceMenuItem.Text      = resourceManager.GetString("ShowApplianceMenuItem")!;
             showApplianceMenuItem.Click    += OnShowApplianceClick;
 
             startApplianceMenuItem.Enabled  = false;
-            startApplianceMenuItem.Text     = (string)resourceManager.GetString("StartApplianceMenuItem")!;
+            startApplianceMenuItem.Text     = resourceManager.GetString("StartApplianceMenuItem")!;
             startApplianceMenuItem.Click   += OnStartApplianceClick;
 
             resetApplianceMenuItem.Enabled  = false;
-            resetApplianceMenuItem.Text     = (string)resourceManager.GetString("ResetApplianceMenuItem")!;
+            resetApplianceMenuItem.Text     = resourceManager.GetString("ResetApplianceMenuItem")!;
             resetApplianceMenuItem.Click   += OnResetApplianceClick;
 
             shutdownApplianceMenuItem.Enabled  = false;
-            shutdownApplianceMenuItem.Text     = (string)resourceManager.GetString("ShutdownApplianceMenuItem")!;
+            shutdownApplianceMenuItem.Text     = resourceManager.GetString("ShutdownApplianceMenuItem")!;
             shutdownApplianceMenuItem.Click   += OnShutdownApplianceClick;
 
-            settingsMenuItem.Text           = (string)resourceManager.GetString("SettingsMenuItem")!;
+            settingsMenuItem.Text           = resourceManager.GetString("SettingsMenuItem")!;
             settingsMenuItem.Click         += OnShowSettingsClick;
 
-            exitMenuItem.Text               = (string)resourceManager.GetString("ExitMenuItem")!;
+            exitMenuItem.Text               = resourceManager.GetString("ExitMenuItem")!;
             exitMenuItem.Click             += OnExitDalvitecClick;
 
             //
@@ -156,7 +154,7 @@ namespace Dalvitec.OPC.SystemTray
                         startApplianceMenuItem.Enabled            = false;
                         resetApplianceMenuItem.Enabled            = false;
                         shutdownApplianceMenuItem.Enabled         = false;
-                        notificationText                          = (string)resourceManager.GetString("ApplianceMissingStateNotificationText")!;
+                        notificationText                          = resourceManager.GetString("ApplianceMissingStateNotificationText")!;
                         notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-error")!;
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
@@ -167,7 +165,7 @@ namespace Dalvitec.OPC.SystemTray
                         startApplianceMenuItem.Enabled            = true;
                         resetApplianceMenuItem.Enabled            = false;
                         shutdownApplianceMenuItem.Enabled         = false;
-                        notificationText                          = (string)resourceManager.GetString("AppliancePoweredOffNotificationText")!;
+                        notificationText                          = resourceManager.GetString("AppliancePoweredOffNotificationText")!;
                         notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-stopped")!;
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
@@ -178,7 +176,7 @@ namespace Dalvitec.OPC.SystemTray
                         startApplianceMenuItem.Enabled            = false;
                         resetApplianceMenuItem.Enabled            = true;
                         shutdownApplianceMenuItem.Enabled         = true;
-                        notificationText                          = (string)resourceManager.GetString("ApplianceStartingUpNotificationText")!;
+                        notificationText                          = resourceManager.GetString("ApplianceStartingUpNotificationText")!;
                         notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-starting")!;
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
@@ -189,7 +187,7 @@ namespace Dalvitec.OPC.SystemTray
                         startApplianceMenuItem.Enabled            = false;
                         resetApplianceMenuItem.Enabled            = true;
                         shutdownApplianceMenuItem.Enabled         = false;
-                        notificationText                          = (string)resourceManager.GetString("ApplianceShuttingDownNotificationText")!;
+                        notificationText                          = resourceManager.GetString("ApplianceShuttingDownNotificationText")!;
                         notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec-stopping")!;
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
@@ -204,25 +202,25 @@ namespace Dalvitec.OPC.SystemTray
                         switch (lastKnownOpcState)
                         {
                             case OPCState.AvailableOk:
-                                notificationText                  = (string)resourceManager.GetString("ApplianceRunningOkStateNotificationText")!;
+                                notificationText                  = resourceManager.GetString("ApplianceRunningOkStateNotificationText")!;
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-ok")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Info);
                                 break;
                             case OPCState.AvailableWarning:
-                                notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningWarningStateNotificationText")!, lastKnownOpcProblemCount);
+                                notificationText                  = String.Format(resourceManager.GetString("ApplianceRunningWarningStateNotificationText")!, lastKnownOpcProblemCount);
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-orange")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Warning);
                                 break;
                             case OPCState.AvailableError:
-                                notificationText                  = String.Format((string)resourceManager.GetString("ApplianceRunningErrorStateNotificationText")!, lastKnownOpcProblemCount);
+                                notificationText                  = String.Format(resourceManager.GetString("ApplianceRunningErrorStateNotificationText")!, lastKnownOpcProblemCount);
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-red")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
                                 break;
                             default:
-                                notificationText                  = (string)resourceManager.GetString("ApplianceRunningUnknownStateNotificationText")!;
+                                notificationText                  = resourceManager.GetString("ApplianceRunningUnknownStateNotificationText")!;
                                 notificationIcon.Icon             = (Icon)resourceManager.GetObject("Dalvitec-red")!;
                                 notificationIcon.Text             = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                                 notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
@@ -231,7 +229,7 @@ namespace Dalvitec.OPC.SystemTray
 
                         break;
                     default:
-                        notificationText                          = (string)resourceManager.GetString("ApplianceUnknownStateNotificationText")!;
+                        notificationText                          = resourceManager.GetString("ApplianceUnknownStateNotificationText")!;
                         notificationIcon.Icon                     = (Icon)resourceManager.GetObject("Dalvitec")!;
                         notificationIcon.Text                     = notificationText.Substring(0, Math.Min(notificationText.Length, NOTIFICATION_DESCRIPTION_MAX_LENGTH));
                         notificationIcon.ShowBalloonTip(NOTIFICATION_BALLOON_TIMEOUT_MS, notificationTitle, notificationText, ToolTipIcon.Error);
@@ -462,65 +460,6 @@ namespace Dalvitec.OPC.SystemTray
         private void OnExitDalvitecClick(object? sender, EventArgs e)
         {
             System.Windows.Application.Current.Shutdown();
-        }
-    }
-
-    internal partial class ProcessToken
-    {
-        private struct LUID
-        {
-            internal Int32 LowPart;
-            internal Int32 HighPart;
-        }
-        private struct TOKEN_PRIVILEGES
-        {
-            internal Int32 PrivilegeCount;
-
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
-            internal Int32[] Privileges;
-        }
-
-        [DllImport("advapi32.dll", 
-            SetLastError = true, 
-            CharSet = CharSet.Auto)]
-        private static extern bool LookupPrivilegeValue(string lpSystemName, 
-                                                        string lpName,
-                                                        ref LUID lpLuid);
-
-        [DllImport("advapi32", 
-            SetLastError = true)]
-        [SuppressUnmanagedCodeSecurity]
-        private static extern Int32 OpenProcessToken(IntPtr ProcessHandle, 
-                                                     Int32 DesiredAccess, 
-                                                     ref IntPtr TokenHandle);
-
-        [DllImport("advapi32.dll", 
-            SetLastError = true, 
-            CharSet = CharSet.Auto)]
-        private static extern Int32 AdjustTokenPrivileges(IntPtr TokenHandle,
-                                                          Int32 DisableAllPrivileges, 
-                                                          IntPtr NewState, 
-                                                          Int32 BufferLength,
-                                                          IntPtr PreviousState, 
-                                                          ref Int32 ReturnLength);
-        
-        [DllImport("kernel32", 
-            SetLastError = true), 
-            SuppressUnmanagedCodeSecurity]
-        private static extern bool CloseHandle(IntPtr handle);
-
-        private const Int32 TOKEN_QUERY            = 0x00000008;
-        private const Int32 TOKEN_ADJUST_PRIVILEGES = 0x00000020;
-        private const Int32 SE_PRIVILEGE_ENABLED   = 0x00000002;
-
-        public static bool EnablePrivilege(string privilegeName)
-        {
-            return InternalEnablePrivilege(privilegeName, true);
-        }
-        
-        public static bool DisablePrivilege(string privilegeName)
-        {
-            return InternalEnablePrivilege(privilegeName, false);
         }
     }
 }

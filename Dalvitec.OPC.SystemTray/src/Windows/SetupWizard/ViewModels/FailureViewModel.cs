@@ -14,7 +14,7 @@ namespace Dalvitec.OPC.SystemTray.Windows.SetupWizard.ViewModels;
 internal class FailureViewModel : BaseViewModel, IFailureViewModel, IRecipient<FailurePageTransitionRequest>
 {
 	private const string APPDATA_VENDOR_NAME = "Dalvitec";
-	private string zippedLogsFilePath = string.Empty;
+	private string zippedLogsDirectory = string.Empty;
 
 	public FailureViewModel(OptionsRoot configurationRoot) : base(configurationRoot)
 	{
@@ -32,7 +32,7 @@ internal class FailureViewModel : BaseViewModel, IFailureViewModel, IRecipient<F
 	/// </summary>
 	public Visibility IsUnknownError => string.IsNullOrEmpty(ErrorMessage) ? Visibility.Visible : Visibility.Collapsed ;
 	public Visibility IsKnownError => string.IsNullOrEmpty(ErrorMessage) ? Visibility.Collapsed: Visibility.Visible;
-	public string ZippedLogsDirectory { get => this.zippedLogsFilePath; internal set => SetProperty(ref this.zippedLogsFilePath, value); }
+	public string ZippedLogsDirectory { get => this.zippedLogsDirectory; internal set => SetProperty(ref this.zippedLogsDirectory, value); }
 
 	/// <summary>
 	/// Backing out of a failed setup is not offered.

@@ -63,12 +63,12 @@ namespace Dalvitec.OPC.SystemTray {
             wizard = null;
 
             // Make sure the setup is completely done
-            string exePath = Path.Combine(AppDataPath, "client.pfx");
+            string clientCertificatePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
             handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
-            handler.ClientCertificates.Add(new X509Certificate2(exePath));
+            handler.ClientCertificates.Add(new X509Certificate2(clientCertificatePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
             using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
@@ -118,12 +118,12 @@ namespace Dalvitec.OPC.SystemTray {
 
             this.messenger.RegisterAll(this);
 
-            string exePath = Path.Combine(AppDataPath, "client.pfx");
+            string clientCertificatePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
             handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
-            handler.ClientCertificates.Add(new X509Certificate2(exePath));
+            handler.ClientCertificates.Add(new X509Certificate2(clientCertificatePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
             using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
@@ -180,12 +180,12 @@ namespace Dalvitec.OPC.SystemTray {
 
         private void LaunchManagementInterface() {
 
-            string exePath = Path.Combine(AppDataPath, "client.pfx");
+            string clientCertificatePath = Path.Combine(AppDataPath, "client.pfx");
 
             var handler = new HttpClientHandler();
             handler.ServerCertificateCustomValidationCallback = ServiceCertificate.Validator(Path.Combine(AppDataPath, "service.pfx"));
 
-            handler.ClientCertificates.Add(new X509Certificate2(exePath));
+            handler.ClientCertificates.Add(new X509Certificate2(clientCertificatePath));
 
             var grpcChannelOptions = new GrpcChannelOptions { HttpHandler = handler };
             using var channel = GrpcChannel.ForAddress("https://localhost:28443", grpcChannelOptions);
